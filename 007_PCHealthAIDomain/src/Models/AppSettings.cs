@@ -1,0 +1,47 @@
+using System.Text.Json.Serialization;
+namespace PCHealthAI.Domain.Models;
+/// <summary>
+/// Defaults here apply when a settings file omits a key, since the deserializer only overwrites
+/// properties present in the JSON.
+/// </summary>
+public class AppSettings
+{
+    [JsonPropertyName("autoCleanRam")]
+    public bool AutoCleanRam { get; set; }
+
+    [JsonPropertyName("alwaysOnTop")]
+    public bool AlwaysOnTop { get; set; }
+
+    [JsonPropertyName("startWithWindows")]
+    public bool StartWithWindows { get; set; }
+
+    [JsonPropertyName("theme")]
+    public string Theme { get; set; } = "Dark";
+
+    [JsonPropertyName("logLevel")]
+    public string LogLevel { get; set; } = "Information";
+
+    [JsonPropertyName("dataRetentionDays")]
+    public int DataRetentionDays { get; set; } = 30;
+
+    [JsonPropertyName("minimizeToTray")]
+    public bool MinimizeToTray { get; set; } = true;
+
+    [JsonPropertyName("showNotifications")]
+    public bool ShowNotifications { get; set; } = true;
+
+    /// <summary>
+    /// Only meaningful while AutoCleanRam is true; nothing here rejects zero or negative values.
+    /// </summary>
+    [JsonPropertyName("autoCleanRamIntervalMinutes")]
+    public int AutoCleanRamIntervalMinutes { get; set; } = 30;
+
+    [JsonPropertyName("allowRemoteCheckups")]
+    public bool AllowRemoteCheckups { get; set; } = true;
+
+    /// <summary>
+    /// Starts empty rather than null so callers can add profiles without a null check.
+    /// </summary>
+    [JsonPropertyName("gamingProfiles")]
+    public List<GamingProfile> GamingProfiles { get; set; } = [];
+}

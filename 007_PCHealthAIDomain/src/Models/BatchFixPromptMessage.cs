@@ -1,0 +1,6 @@
+namespace PCHealthAI.Domain.Models;
+
+/// <summary>Batch fix prompt message.</summary>
+public class BatchFixPromptMessage : ScanMessageBase
+{
+}

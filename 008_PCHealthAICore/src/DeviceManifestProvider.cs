@@ -1,0 +1,1 @@
+using System; using System.IO; using System.Security.Cryptography; using System.Collections.Generic; using System.Text.Json; using System.Text.Json.Serialization; using PCHealthAI.Domain.Agent; namespace PCHealthAI.Core.Services;public sealed class DeviceManifestProvider{ public DeviceManifest? Current { get; set; }}

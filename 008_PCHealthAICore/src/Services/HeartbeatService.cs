@@ -1,0 +1,114 @@
+using System.Net.Http.Json;
+using System.Net.NetworkInformation;
+using PCHealthAI.Domain.Models;
+
+namespace PCHealthAI.Core.Services;
+
+public class HeartbeatService : IHeartbeatService
+{
+    private readonly HttpClient _httpClient;
+    private readonly IScanDataService _scanDataService;
+    private Timer? _timer;
+    private int _healthScore;
+    private double _cpuUsage;
+    private double _ramUsage;
+    private double _diskUsage;
+    private DateTime? _lastScanTime;
+    private readonly List<string> _recentFixes = new();
+
+    public event Action<RemoteCommand>? CommandReceived;
+
+    public HeartbeatService(HttpClient httpClient, IScanDataService scanDataService)
+    {
+        _httpClient = httpClient;
+        _scanDataService = scanDataService;
+    }
+
+    public void Start()
+    {
+        // First heartbeat after 10 seconds, then every 60 seconds; failures are swallowed so a
+        // missed beat is simply retried on the next tick.
+        _timer = new Timer(
+            async _ => await SendHeartbeatAsync(),
+            null,
+            TimeSpan.FromSeconds(10),
+            TimeSpan.FromSeconds(60));
+    }
+
+    public void UpdateHealthScore(int score) => _healthScore = score;
+
+    public void UpdateMetrics(double cpu, double ram, double disk)
+    {
+        _cpuUsage = cpu;
+        _ramUsage = ram;
+        _diskUsage = disk;
+    }
+
+    public void UpdateLastScanTime(DateTime scanTime) => _lastScanTime = scanTime;
+
+    /// <summary>
+    /// Keeps at most the 20 newest fix names, dropping the oldest first.
+    /// </summary>
+    public void AddRecentFix(string fixName)
+    {
+        _recentFixes.Add(fixName);
+        if (_recentFixes.Count > 20)
+            _recentFixes.RemoveAt(0);
+    }
+
+    private async Task SendHeartbeatAsync()
+    {
+        try
+        {
+            var heartbeat = new ClientHeartbeat
+            {
+                Hostname = Environment.MachineName,
+                Version = "2.3.0",
+                HealthScore = _healthScore,
+                Status = "running",
+                CpuUsage = _cpuUsage,
+                RamUsage = _ramUsage,
+                DiskUsage = _diskUsage,
+                LastScanTime = _lastScanTime,
+                RecentFixes = new List<string>(_recentFixes),
+                IpAddress = GetLocalIp(),
+                OsVersion = Environment.OSVersion.VersionString
+            };
+
+            var response = await _httpClient.PostAsJsonAsync(
+                "https://server.example:5443/api/fleet/heartbeat", heartbeat);
+
+            if (response.IsSuccessStatusCode)
+            {
+                var result = await response.Content.ReadFromJsonAsync<HeartbeatResponse>();
+                if (result?.PendingCommands is not null)
+                {
+                    // Commands are raised on the timer thread, so handlers touching UI must
+                    // marshal themselves.
+                    foreach (var cmd in result.PendingCommands)
+                        CommandReceived?.Invoke(cmd);
+                }
+            }
+        }
+        catch { }
+    }
+
+    /// <summary>
+    /// Returns the first IPv4 address of the host, or "unknown" when none exists or DNS lookup
+    /// fails.
+    /// </summary>
+    private static string GetLocalIp()
+    {
+        try
+        {
+            return System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName())
+                .AddressList
+                .FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                ?.ToString() ?? "unknown";
+        }
+        catch
+        {
+            return "unknown";
+        }
+    }
+}
