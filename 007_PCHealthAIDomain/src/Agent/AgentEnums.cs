@@ -9,9 +9,9 @@ public enum WorkupArea { Crashes, Gpu, Devices, WindowsUpdate, Disk, Memory, Sta
 public enum ToolVerdict { ReadOnly, NeedsPermission }
 public enum PermissionChoice { AllowOnce, AllowSession, Deny }
 public enum PermissionKind { Command, Fix }
-public enum TriggerCode { UnlistedCmdlet, ForbiddenParam, Redirection, DynamicInvoke,
-    Splat, MemberInvoke, TypeRef, StateChange, NativeCommand, PathDenied, UncPath,
-    ParseError, ProtectedTarget }
+public enum TriggerCode { UnlistedCommand, ModeHazard, WritesFile, DynamicName,
+    EncodedCommand, InvokesProgram, DotNet, StateChange, ToolPath, DynamicPath, UncPath,
+    UnparsableTail, SecurityFeature }
 public enum Principal { Device, Admin }
 /// <summary>
 /// default(SessionStatus) is Running, the first member.

@@ -11,8 +11,8 @@ public sealed record PermissionDecision(
     string? Reason = null);
 
 public sealed record CheckupRequest(
-    string DeviceId,
-    string Complaint);
+    string? DeviceId,
+    string? Complaint);
 
 public sealed record ReportPayload(
     string Summary,

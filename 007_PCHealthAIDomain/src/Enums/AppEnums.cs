@@ -11,7 +11,9 @@ public enum MachineType
     Laptop,
     Workstation,
     Server,
-    VirtualMachine
+    VirtualMachine,
+    HybridVm,
+    PcDoctor
 }
 
 public enum ScanCategory
@@ -26,7 +28,11 @@ public enum ScanCategory
     Device,
     Program,
     WindowsInfo,
-    MachineType
+    MachineType,
+    Maintenance,
+    Repair,
+    DevSuggestions,
+    Uncategorized
 }
 
 /// <summary>
@@ -110,7 +116,9 @@ public enum ActionId
     DisableServerManagerStartup, SetServerPowerPlan,
 
     // Laptop Battery
-    OptimizeBatteryProfile, EnableBatterySaver, SetLaptopPowerPlan
+    OptimizeBatteryProfile, EnableBatterySaver, SetLaptopPowerPlan,
+
+    DevtoolUpgrade, WslUpdate, ChkDskReadOnly, RegistryTweaks, NoAction
 }
 
 /// <summary>

@@ -22,20 +22,12 @@ public enum NarrativeStyle
     FixActivity
 }
 
-public enum RegistryIssueType
-{
-    OrphanedUninstall,
-    BrokenFileRef,
-    InvalidCOM,
-    StaleMuiCache,
-    ObsoleteAppPath
-}
-
 public enum BackupType
 {
     RegistryValue,
     FileList,
     ServiceConfig,
     PowerPlan,
-    NetworkConfig
+    NetworkConfig,
+    RegistrySnapshot
 }

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using PCHealthAI.Domain.Constants;
 namespace PCHealthAI.Domain.Models;
 /// <summary>
 /// Defaults here apply when a settings file omits a key, since the deserializer only overwrites
@@ -6,6 +7,18 @@ namespace PCHealthAI.Domain.Models;
 /// </summary>
 public class AppSettings
 {
+    /// <summary>
+    /// Every server address the app uses (hub, registration, API, updates) is built from this.
+    /// </summary>
+    [JsonPropertyName("serverUrl")]
+    public string ServerUrl { get; set; } = AppConstants.DefaultServerUrl;
+
+    [JsonPropertyName("authToken")]
+    public string? AuthToken { get; set; }
+
+    [JsonPropertyName("trustSelfSignedCerts")]
+    public bool TrustSelfSignedCerts { get; set; }
+
     [JsonPropertyName("autoCleanRam")]
     public bool AutoCleanRam { get; set; }
 

@@ -19,6 +19,21 @@ public class NetworkAdapter
     [JsonPropertyName("name")]
     public string Name { get; set; } = string.Empty;
 
+    [JsonPropertyName("description")]
+    public string Description { get; set; } = string.Empty;
+
+    [JsonPropertyName("adapterType")]
+    public string AdapterType { get; set; } = string.Empty;
+
+    [JsonPropertyName("status")]
+    public string Status { get; set; } = string.Empty;
+
+    [JsonPropertyName("interfaceIndex")]
+    public int InterfaceIndex { get; set; }
+
+    [JsonPropertyName("isDhcp")]
+    public bool IsDhcp { get; set; }
+
     [JsonPropertyName("macAddress")]
     public string MacAddress { get; set; } = string.Empty;
 
