@@ -150,7 +150,7 @@ public static class HealthScoreCalculator
             // Laptop: security weighs more, GPU less
             MachineType.Laptop => (0.2, 0.2, 0.1, 0.15, 0.15, 0.2),
             // Gaming: disk and security weigh more; GPU and startup less
-            MachineType.GamingPC => (0.25, 0.2, 0.05, 0.15, 0.1, 0.25),
+            MachineType.GamingDesktop => (0.25, 0.2, 0.05, 0.15, 0.1, 0.25),
             _ => (0.2, 0.2, 0.15, 0.15, 0.15, 0.15)
         };
     }

@@ -9,7 +9,7 @@ namespace PCHealthAI.Scanner.Collectors;
 /// </summary>
 public class DeviceCollector : ICollector
 {
-    public ScanCategory Category => ScanCategory.Devices;
+    public ScanCategory Category => ScanCategory.Device;
 
     public Task CollectAsync(SystemProfile profile)
     {

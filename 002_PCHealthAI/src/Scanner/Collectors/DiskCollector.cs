@@ -1,4 +1,5 @@
 using System.Management;
+using EnumerationOptions = System.IO.EnumerationOptions;
 using PCHealthAI.Domain.Enums;
 using PCHealthAI.Domain.Models;
 

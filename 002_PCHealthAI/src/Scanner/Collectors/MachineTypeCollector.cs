@@ -7,7 +7,7 @@ namespace PCHealthAI.Scanner.Collectors;
 /// <summary>Multi-signal machine type detection: WMI + form factor + installed software + graphics.</summary>
 public class MachineTypeCollector : ICollector
 {
-    public ScanCategory Category => ScanCategory.SystemHealth;
+    public ScanCategory Category => ScanCategory.MachineType;
 
     /// <summary>
     /// Matched as lowercase substrings of either manufacturer or model, so any value containing one
@@ -160,7 +160,7 @@ public class MachineTypeCollector : ICollector
         // Only reached when none of the form-factor rules above matched.
         if (IsGamingDesktop(profile))
         {
-            info.DetectedType = MachineType.Gaming;
+            info.DetectedType = MachineType.GamingDesktop;
             info.DetectionReason = $"Discrete GPU ({profile.Gpu.Name}, {profile.Gpu.VramTotalMb}MB VRAM) + gaming software detected";
             return;
         }

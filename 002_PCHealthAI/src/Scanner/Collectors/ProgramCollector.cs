@@ -7,7 +7,7 @@ namespace PCHealthAI.Scanner.Collectors;
 /// <summary>Collects installed programs from registry uninstall paths.</summary>
 public class ProgramCollector : ICollector
 {
-    public ScanCategory Category => ScanCategory.AppCrashes;
+    public ScanCategory Category => ScanCategory.Program;
 
     public Task CollectAsync(SystemProfile profile)
     {

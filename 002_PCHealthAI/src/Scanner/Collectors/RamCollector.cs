@@ -7,7 +7,7 @@ namespace PCHealthAI.Scanner.Collectors;
 /// <summary>Collects RAM details from Win32_PhysicalMemory and Win32_OperatingSystem.</summary>
 public class RamCollector : ICollector
 {
-    public ScanCategory Category => ScanCategory.MemoryPressure;
+    public ScanCategory Category => ScanCategory.Ram;
 
     public Task CollectAsync(SystemProfile profile)
     {
