@@ -1000,7 +1000,7 @@ public sealed class CommandClassifier
             .GroupBy(t => (t.Code, t.Subject))
             .Select(g => g.First())
             .ToList();
-        return new Classification(ToolVerdict.Hazard, distinct, timeout, Reason(distinct));
+        return new Classification(ToolVerdict.NeedsPermission, distinct, timeout, Reason(distinct));
     }
 
     public static string Reason(IReadOnlyList<Trigger> triggers)
