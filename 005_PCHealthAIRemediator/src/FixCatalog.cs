@@ -24,7 +24,7 @@ public static class FixCatalog
     /// </summary>
     static readonly IReadOnlyList<MachineType> NotServerOrVm = new[]
     {
-        MachineType.Desktop, MachineType.Vm, MachineType.HybridVm,
+        MachineType.Desktop, MachineType.VirtualMachine, MachineType.HybridVm,
     };
 
     /// <summary>
@@ -41,32 +41,32 @@ public static class FixCatalog
     public static readonly IReadOnlyDictionary<ActionId, FixCatalogEntry> Entries =
         new Dictionary<ActionId, FixCatalogEntry>
         {
-            [ActionId.TempFiles] = new(
+            [ActionId.CleanTempFiles] = new(
                 "User and system temp folders — files untouched for over an hour",
                 RiskLevel.Low, ScanCategory.Maintenance,
                 "Deleted files cannot be restored.", NotVm),
 
-            [ActionId.BrowserCaches] = new(
+            [ActionId.CleanBrowserCache] = new(
                 "Chrome, Edge and Firefox cache folders (bookmarks and history are never touched)",
                 RiskLevel.Low, ScanCategory.Maintenance,
                 "Sites reload slower the first time while caches rebuild.", NotServerOrVm),
 
-            [ActionId.AppTempCaches] = new(
+            [ActionId.CleanAppCache] = new(
                 "CrashDumps, user Temp, and the npm / NuGet / pip package caches",
                 RiskLevel.Low, ScanCategory.Maintenance, "Caches rebuild on next use.", NotVm),
 
-            [ActionId.RecycleBin] = new(
+            [ActionId.CleanRecycleBin] = new(
                 "Empty the Recycle Bin",
                 RiskLevel.Low, ScanCategory.Maintenance,
                 "Emptied items cannot be restored.", NotServerOrVm),
 
-            [ActionId.WindowsUpdateCache] = new(
+            [ActionId.CleanWindowsUpdate] = new(
                 "Stop the update service, clear downloaded update payloads, restart the service",
                 RiskLevel.Low, ScanCategory.Repair,
                 "Updates re-download on demand; total time depends on queue size and network bandwidth.",
                 NotVm),
 
-            [ActionId.DiskCleanup] = new(
+            [ActionId.CleanAllDisk] = new(
                 "Discover and remove age-gated local-disk bloat — browser caches, app caches, update "
                 + "leftovers — without deleting anything that could still be in use",
                 RiskLevel.Low, ScanCategory.Maintenance,
@@ -86,7 +86,7 @@ public static class FixCatalog
 
             [ActionId.ChkDskReadOnly] = new(
                 "Read-only chkdsk pass, then returns the volume's NTFS dirty-bit state",
-                RiskLevel.Safe, ScanCategory.Repair,
+                RiskLevel.Info, ScanCategory.Repair,
                 "SAFE by construction — chkdsk runs without /F and writes nothing to the volume."),
         };
 

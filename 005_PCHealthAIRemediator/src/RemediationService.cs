@@ -12,8 +12,8 @@ namespace PCHealthAI.Remediator;
 /// </summary>
 public class RemediationService : IRemediationService
 {
-    // Optional: a translated backupId only needs a module that captures state to work. The agent
-    // host registers a BackupService; every other host omits it and behaves exactly as before.
+    // Optional: a translated backupId only needs a module that captures state to work. The app
+    // and the agent host both pass a BackupService; without one, fixes run with no backup.
     readonly Infrastructure.Backup.IBackupService? _backupService;
 
     public RemediationService(Infrastructure.Backup.IBackupService? backupService = null)
@@ -53,11 +53,11 @@ public class RemediationService : IRemediationService
     /// The name match is ordinal, so it is case-sensitive and must equal the descriptor name
     /// exactly.
     /// </summary>
-    public bool TryGetByName(string fixName, out IFixModule module) => _byName.TryGetValue(fixName, out module!);
+    public bool TryGetByName(string fixName, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out IFixModule? module) => _byName.TryGetValue(fixName, out module);
 
     // Single by-name apply, expressed through the same internal RunWithBackupAsync the batch path
     // uses so the agent endpoint can never become a second code path (spec design §5.4).
-    public async Task<FixResult> ApplyFixAsync(string fixName, Dictionary<string, string> args)
+    public async Task<FixResult> ApplyFixAsync(string fixName, Dictionary<string, string>? args)
     {
         // An unknown name is reported as Failed, while an unknown ActionId in the batch path is
         // reported as Skipped.

@@ -74,6 +74,7 @@ public class BackupService : IBackupService
             var success = backup.BackupType switch
             {
                 BackupType.RegistryValue => RestoreRegistryValue(backup),
+                BackupType.RegistrySnapshot => RestoreRegistrySnapshot(backup),
                 _ => false
             };
 
@@ -140,6 +141,30 @@ public class BackupService : IBackupService
                 key.DeleteValue(valueName, false);
             }
 
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// A snapshot of several values under one HKLM key: Data holds subKey and one entry per value
+    /// name, whose text "null" means the value did not exist and is deleted again.
+    /// </summary>
+    private static bool RestoreRegistrySnapshot(BackupEntry backup)
+    {
+        try
+        {
+            if (!backup.Data.TryGetValue("subKey", out var subKey)) return false;
+            using var key = Registry.LocalMachine.CreateSubKey(subKey, true);
+            foreach (var (name, value) in backup.Data.Where(kv => kv.Key != "subKey"))
+            {
+                if (value == "null") key.DeleteValue(name, false);
+                else if (int.TryParse(value, out var dword)) key.SetValue(name, dword, RegistryValueKind.DWord);
+                else key.SetValue(name, value, RegistryValueKind.String);
+            }
             return true;
         }
         catch

@@ -9,7 +9,7 @@ namespace PCHealthAI.Remediator.Modules;
 /// </summary>
 public class AppCacheCleaner : IFixModule
 {
-    public ActionId ActionId => ActionId.AppTempCaches;
+    public ActionId ActionId => ActionId.CleanAppCache;
     public bool RequiresAdmin => false;
 
     public Task<FixResult> ExecuteAsync(Dictionary<string, string>? parameters)
@@ -44,7 +44,7 @@ public class AppCacheCleaner : IFixModule
             }
 
             result.AfterMetric = $"{(totalSize - freedBytes) / 1048576} MB";
-            result.Status = FixStatus.Applied;
+            result.Status = FixStatus.Success;
             result.Message = $"Cleared {freedBytes / 1048576} MB of application cache";
         }
         catch (Exception ex)

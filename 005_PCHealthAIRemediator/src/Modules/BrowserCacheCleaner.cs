@@ -9,7 +9,7 @@ namespace PCHealthAI.Remediator.Modules;
 /// </summary>
 public class BrowserCacheCleaner : IFixModule
 {
-    public ActionId ActionId => ActionId.BrowserCaches;
+    public ActionId ActionId => ActionId.CleanBrowserCache;
     public bool RequiresAdmin => false;
 
     public Task<FixResult> ExecuteAsync(Dictionary<string, string>? parameters)
@@ -40,7 +40,7 @@ public class BrowserCacheCleaner : IFixModule
             }
 
             result.AfterMetric = $"{(totalSize - freedBytes) / 1048576} MB";
-            result.Status = FixStatus.Applied;
+            result.Status = FixStatus.Success;
             result.Message = $"Cleared {freedBytes / 1048576} MB of browser cache";
         }
         catch (Exception ex)

@@ -11,7 +11,7 @@ namespace PCHealthAI.Remediator.Modules;
 /// </summary>
 public class DefragModule : IFixModule
 {
-    public ActionId ActionId => ActionId.DefragHdd;
+    public ActionId ActionId => ActionId.DefragOptimize;
     public bool RequiresAdmin => true;
 
     public FixDescriptor Descriptor => FixCatalog.Describe(ActionId, RequiresAdmin,
@@ -66,7 +66,7 @@ public class DefragModule : IFixModule
                 // Stdout is drained before waiting so a full pipe buffer cannot block exit.
                 var output = await process.StandardOutput.ReadToEndAsync();
                 await process.WaitForExitAsync();
-                result.Status = process.ExitCode == 0 ? FixStatus.Applied : FixStatus.Failed;
+                result.Status = process.ExitCode == 0 ? FixStatus.Success : FixStatus.Failed;
                 result.Message = isSsd ? $"SSD TRIM completed on {drive}" : $"Defrag optimization completed on {drive}";
                 // Only the first 200 characters of tool output are kept as the after metric.
                 result.AfterMetric = output.Length > 200 ? output[..200] : output;

@@ -8,7 +8,7 @@ namespace PCHealthAI.Remediator.Modules;
 /// </summary>
 public class DiskCleanAllModule : IFixModule
 {
-    public ActionId ActionId => ActionId.DiskCleanup;
+    public ActionId ActionId => ActionId.CleanAllDisk;
     public bool RequiresAdmin => false;
 
     /// <summary>
@@ -37,7 +37,7 @@ public class DiskCleanAllModule : IFixModule
             {
                 // The same parameters map is passed to every child cleaner.
                 var r = await cleaner.ExecuteAsync(parameters);
-                if (r.Status == FixStatus.Applied)
+                if (r.Status == FixStatus.Success)
                 {
                     succeeded++;
                     // Freed MB is worked out from the child's "N MB" metrics, e.g. "120 MB" before
@@ -59,7 +59,7 @@ public class DiskCleanAllModule : IFixModule
         // One child that succeeds is enough for Applied; errors from the others are then dropped.
         if (succeeded > 0)
         {
-            result.Status = FixStatus.Applied;
+            result.Status = FixStatus.Success;
             // This holds the freed total, not the space used.
             result.BeforeMetric = $"{totalFreedMb} MB used";
             result.AfterMetric = "cleaned";

@@ -9,7 +9,7 @@ namespace PCHealthAI.Remediator.Modules;
 /// </summary>
 public class FirewallModule : IFixModule
 {
-    public ActionId ActionId => ActionId.FirewallSettings;
+    public ActionId ActionId => ActionId.EnableFirewall;
     public bool RequiresAdmin => true;
 
     public async Task<FixResult> ExecuteAsync(Dictionary<string, string>? parameters)
@@ -49,7 +49,7 @@ public class FirewallModule : IFixModule
 
             // Applied is set without checking the exit codes or collected outputs, so a netsh call
             // that ran but failed still reports success.
-            result.Status = FixStatus.Applied;
+            result.Status = FixStatus.Success;
             result.Message = "Windows Firewall enabled on all profiles (Domain, Private, Public)";
         }
         catch (Exception ex)

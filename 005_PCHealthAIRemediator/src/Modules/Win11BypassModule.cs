@@ -28,7 +28,7 @@ public class Win11BypassModule : IFixModule
         {
             // An action id matching neither branch writes nothing and returns the result with its
             // default status.
-            if (_actionId == ActionId.Win11TpmBypass)
+            if (_actionId == ActionId.ApplyWin11TpmBypass)
             {
                 // CreateSubKey opens the key if it exists and creates it otherwise. It is opened
                 // writable so SetValue works. Writing under HKLM needs admin rights, hence
@@ -38,7 +38,7 @@ public class Win11BypassModule : IFixModule
                 result.Status = FixStatus.Success;
                 result.Message = "TPM/CPU bypass applied — in-place upgrades will skip TPM 2.0 and CPU checks";
             }
-            else if (_actionId == ActionId.Win11SetupBypass)
+            else if (_actionId == ActionId.ApplyWin11SetupBypass)
             {
                 using var key = Registry.LocalMachine.CreateSubKey(@"SYSTEM\Setup\LabConfig", true);
                 key!.SetValue("BypassTPMCheck", 1, RegistryValueKind.DWord);
@@ -67,7 +67,7 @@ public class Win11BypassModule : IFixModule
             string subKey;
             string[] valueNames;
 
-            if (_actionId == ActionId.Win11TpmBypass)
+            if (_actionId == ActionId.ApplyWin11TpmBypass)
             {
                 subKey = @"SYSTEM\Setup\MoSetup";
                 valueNames = new[] { "AllowUpgradesWithUnsupportedTPMOrCPU" };
@@ -101,6 +101,6 @@ public class Win11BypassModule : IFixModule
         catch { return Task.FromResult<BackupEntry?>(null); }
     }
 
-    public static IFixModule TpmBypass() => new Win11BypassModule(ActionId.Win11TpmBypass);
-    public static IFixModule SetupBypass() => new Win11BypassModule(ActionId.Win11SetupBypass);
+    public static IFixModule TpmBypass() => new Win11BypassModule(ActionId.ApplyWin11TpmBypass);
+    public static IFixModule SetupBypass() => new Win11BypassModule(ActionId.ApplyWin11SetupBypass);
 }

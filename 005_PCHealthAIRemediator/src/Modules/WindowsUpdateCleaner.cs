@@ -10,7 +10,7 @@ namespace PCHealthAI.Remediator.Modules;
 
 public class WindowsUpdateCleaner : IFixModule
 {
-    public ActionId ActionId => ActionId.ClearWindowsUpdateCache;
+    public ActionId ActionId => ActionId.CleanWindowsUpdate;
     public bool RequiresAdmin => true;
 
     /// <summary>
