@@ -403,7 +403,7 @@ public sealed class AgentConnection : IAgentConnection, IAsyncDisposable
 
     public Task SteerAsync(string sessionId, string text) => Live().InvokeAsync(Methods.Steer, sessionId, text);
 
-    public Task InterruptAsync(string sessionId, string text) => Live().InvokeAsync(Methods.Interrupt, sessionId, text);
+    public Task InterruptAsync(string sessionId, string? text) => Live().InvokeAsync(Methods.Interrupt, sessionId, text);
 
     public Task AnswerQuestionAsync(string sessionId, string questionId, string answer) =>
         Live().InvokeAsync(Methods.AnswerQuestion, sessionId, questionId, answer);

@@ -1,7 +1,6 @@
 using System;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using PCHealthAI.Agent.Ollama.Tools;
 using PCHealthAI.Agent.PowerShell;
 using PCHealthAI.Classifier;
 using PCHealthAI.Domain.Agent;
@@ -29,5 +28,5 @@ public sealed record BoundApproval(
     DateTimeOffset BoundAt)
 {
     /// <summary>True when the human let the action through.</summary>
-    public bool IsAllow => Decision.Choice is PermissionChoice.Allow or PermissionChoice.Always;
+    public bool IsAllow => Decision.Choice is PermissionChoice.AllowOnce or PermissionChoice.AllowSession;
 }

@@ -5,15 +5,8 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
-using PCHealthAI.Agent.Ollama;
-using PCHealthAI.Agent.Ollama.Models;
-using PCHealthAI.Agent.Services;
-using PCHealthAI.Agent.ViewModels;
 using PCHealthAI.Classifier;
 using PCHealthAI.Domain.Agent;
-using PCHealthAI.Remediator.Models;
-using PCHealthAI.Remediator.Plugins;
-using PCHealthAI.Remediator.Services;
 
 namespace PCHealthAI.Agent.Tools;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using PCHealthAI.Agent.Ollama.Tools;
 using PCHealthAI.Classifier;
 using PCHealthAI.Domain.Agent;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using PCHealthAI.Agent.Ollama.Tools;
 using PCHealthAI.Agent.PowerShell;
 using PCHealthAI.Classifier;
 using PCHealthAI.Domain.Agent;
@@ -103,7 +102,7 @@ public sealed class ReadFileTool
         // Checked before GetFullPath so the spelling the model wrote is judged too, not just what
         // it resolves to.
         var verdict = _policy.Check(expanded, out var rule);
-        if (verdict == PathVerdict.Network)
+        if (verdict == PathVerdict.Unc)
         {
             return Error("read_file refused by policy: network paths are not readable.");
         }
@@ -127,7 +126,7 @@ public sealed class ReadFileTool
         // runs on a script's literals - so a path that resolves into a refused
         // place cannot pass under another spelling.
         var canonicalVerdict = _policy.Check(canonical, out var canonicalRule);
-        if (canonicalVerdict == PathVerdict.Network)
+        if (canonicalVerdict == PathVerdict.Unc)
         {
             return Error("read_file refused by policy: network paths are not readable.");
         }
