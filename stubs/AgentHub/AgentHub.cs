@@ -57,11 +57,8 @@ public sealed class AgentHub(HubState state, IHubContext<AgentHub> hubContext) :
     {
         var device = Me!;
         if (device.LiveSessionId is not null) return new StartResult(null, "A checkup is already running on this PC");
-        var session = new Session(Guid.NewGuid().ToString("N"), device.Id);
-        session.Script = new CheckupScript(state, hubContext, session, device);
-        state.Sessions[session.Id] = session;
-        device.LiveSessionId = session.Id;
-        _ = Task.Run(() => session.Script.RunAsync(request.Complaint ?? ""));
+        var session = CheckupScript.Open(state, hubContext, device);
+        _ = Task.Run(() => session.Script!.RunAsync(request.Complaint ?? ""));
         return new StartResult(session.Id, null);
     }
 
@@ -81,9 +78,13 @@ public sealed class AgentHub(HubState state, IHubContext<AgentHub> hubContext) :
         Me!.LastSummary is null ? null : new LastSessionInfo(Me.LastSessionId, Me.LastAt, Me.LastSummary);
 
     /// <summary>Relayed as an event: the device's screen renders events, never its own sends.</summary>
-    public Task ToolOutput(ToolOutput output) =>
-        state.Sessions.Values.FirstOrDefault(s => s.DeviceId == Me!.Id && s.Id == Me.LiveSessionId)?.Script?.RelayOutputAsync(output)
-        ?? Task.CompletedTask;
+    public Task ToolOutput(ToolOutput output)
+    {
+        var chunks = state.Output.GetOrAdd(output.CallId, _ => []);
+        lock (chunks) chunks.Add(output.Chunk);
+        return state.Sessions.Values.FirstOrDefault(s => s.DeviceId == Me!.Id && s.Id == Me.LiveSessionId)?.Script?.RelayOutputAsync(output)
+               ?? Task.CompletedTask;
+    }
 
     public void ToolResult(ToolResult result) => state.Resolve(result.CallId, result);
 

@@ -40,6 +40,11 @@ public sealed class HubState
 {
     public ConcurrentDictionary<string, Device> Devices { get; } = new();
     public ConcurrentDictionary<string, Session> Sessions { get; } = new();
+    /// <summary>The output chunks each tool call streamed back, by call id.</summary>
+    public ConcurrentDictionary<string, List<string>> Output { get; } = new();
+    /// <summary>A file the checkup asks the device to read (--ReadFile), if any.</summary>
+    public string? ReadFilePath { get; set; }
+
     /// <summary>What the script waits for from the device, keyed by call, request or question id.</summary>
     public ConcurrentDictionary<string, TaskCompletionSource<object>> Pending { get; } = new();
 
@@ -55,10 +60,28 @@ public sealed class HubState
         if (Pending.TryRemove(id, out var tcs)) tcs.TrySetResult(value);
     }
 
+    /// <summary>
+    /// Where registered devices are kept, so a device's stored token still works after the
+    /// stand-in restarts; null keeps them in memory only.
+    /// </summary>
+    public string? DevicesFile { get; set; }
+
+    private sealed record StoredDevice(string Id, string Token);
+
+    public void LoadDevices()
+    {
+        if (DevicesFile is null || !File.Exists(DevicesFile)) return;
+        foreach (var d in JsonSerializer.Deserialize<List<StoredDevice>>(File.ReadAllText(DevicesFile)) ?? [])
+            Devices[d.Id] = new Device(d.Id, d.Token, new DeviceManifest("", "", "", default, []));
+    }
+
     public Device RegisterDevice(DeviceManifest manifest)
     {
         var device = new Device(Guid.NewGuid().ToString("N"), Convert.ToHexString(Guid.NewGuid().ToByteArray()), manifest);
         Devices[device.Id] = device;
+        if (DevicesFile is not null)
+            lock (Devices)
+                File.WriteAllText(DevicesFile, JsonSerializer.Serialize(Devices.Values.Select(d => new StoredDevice(d.Id, d.Token))));
         return device;
     }
 

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.SignalR;
 using PCHealthAI.Domain.Agent;
 
 namespace PCHealthAI.Stubs.AgentHub;
@@ -14,7 +15,8 @@ public static class StandInServer
         // --urls (or ASPNETCORE_URLS) wins; otherwise the address the app's ServerUrl setting is told to use.
         if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(DefaultUrl);
         builder.Services.AddSingleton<HubState>();
-        builder.Services.AddSignalR().AddJsonProtocol(o => o.PayloadSerializerOptions = new JsonSerializerOptions(AgentJson.Options));
+        // A device manifest lists every fix with its schema, well past SignalR's 32 KB default.
+        builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = 1024 * 1024).AddJsonProtocol(o => o.PayloadSerializerOptions = new JsonSerializerOptions(AgentJson.Options));
         configure?.Invoke(builder);
 
         var app = builder.Build();
@@ -28,6 +30,21 @@ public static class StandInServer
             return Results.Json(new { deviceId = identity.Id, token = identity.Token }, AgentJson.Options);
         });
         app.MapHub<AgentHub>("/hubs/agent");
+        // An admin starts a checkup on a device; it runs once the person at the PC consents.
+        app.MapPost("/api/devices/{deviceId}/checkups", (string deviceId, string? admin, HubState state, IHubContext<AgentHub> hub) =>
+        {
+            if (!state.Devices.TryGetValue(deviceId, out var device) || device.ConnectionId is null) return Results.NotFound();
+            if (device.LiveSessionId is not null) return Results.Conflict();
+            var session = CheckupScript.Open(state, hub, device);
+            _ = Task.Run(() => session.Script!.RunForAdminAsync(admin ?? "Admin"));
+            return Results.Json(new { sessionId = session.Id }, AgentJson.Options);
+        });
+        var state = app.Services.GetRequiredService<HubState>();
+        state.ReadFilePath = app.Configuration["ReadFile"];
+        // --DevicesFile "" keeps devices in memory only, as the tests do.
+        state.DevicesFile = app.Configuration["DevicesFile"] ?? Path.Combine(Path.GetTempPath(), "pchealthai-agenthub-devices.json");
+        if (state.DevicesFile.Length == 0) state.DevicesFile = null;
+        state.LoadDevices();
         return app;
     }
 }

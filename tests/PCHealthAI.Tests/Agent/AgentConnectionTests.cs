@@ -34,12 +34,13 @@ public class AgentConnectionTests
         var start = await conn.StartCheckupAsync("My PC is slow");
         Assert.NotNull(start.SessionId);
         IReadOnlyList<PCHealthAI.Domain.Agent.AgentEvent> events = [];
-        await StandIn.Until(() => (events = conn.GetSessionEventsAsync(start.SessionId!, 0).Result).Any(e => e.Type == "Idle"));
+        // With no tool host attached the script stops at its first tool step.
+        await StandIn.Until(() => (events = conn.GetSessionEventsAsync(start.SessionId!, 0).Result).Any(e => e.Type == "ToolStarted"));
 
         Assert.Equal(Enumerable.Range(1, events.Count).Select(i => (long)i), events.Select(e => e.Seq));
         Assert.Equal("UserMessage", events[0].Type);
         Assert.Equal("My PC is slow", events[0].Payload.GetProperty("text").GetString());
-        Assert.Contains(events, e => e.Type == "Summary");
+        Assert.Equal(["UserMessage", "Narration", "ToolStarted"], events.Select(e => e.Type));
     }
 
     [Fact]

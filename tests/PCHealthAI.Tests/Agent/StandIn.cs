@@ -29,7 +29,7 @@ public sealed class StandIn : IAsyncDisposable
 
     public static async Task<StandIn> StartAsync()
     {
-        var app = StandInServer.Build(["--urls", "http://127.0.0.1:0"], b => b.Logging.ClearProviders());
+        var app = StandInServer.Build(["--urls", "http://127.0.0.1:0", "--DevicesFile", ""], b => b.Logging.ClearProviders());
         await app.StartAsync();
         return new StandIn(app);
     }
