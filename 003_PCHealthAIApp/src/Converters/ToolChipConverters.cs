@@ -15,13 +15,13 @@ public sealed class ToolChipToTextConverter : IValueConverter
         value is ToolChip chip ? chip switch
         {
             ToolChip.Running => "running",
-            ToolChip.Completed => "read-only · ran",
+            ToolChip.ReadOnlyRan => "read-only · ran",
             ToolChip.Failed => "failed",
             ToolChip.Asked => "asked",
             ToolChip.Denied => "denied",
-            ToolChip.Changed => "changed · ran",
-            ToolChip.Allowed => "allowed · ran",
-            ToolChip.Cloud => "looked up",
+            ToolChip.ChangedRan => "changed · ran",
+            ToolChip.AllowedRan => "allowed · ran",
+            ToolChip.LookedUp => "looked up",
             _ => ""
         } : "";
 
@@ -62,13 +62,13 @@ public sealed class ToolChipToBrushConverter : IValueConverter
         value is ToolChip chip ? chip switch
         {
             ToolChip.Running => Warning,
-            ToolChip.Completed => Neutral,
+            ToolChip.ReadOnlyRan => Neutral,
             ToolChip.Failed => Danger,
             ToolChip.Asked => Warning,
             ToolChip.Denied => Danger,
-            ToolChip.Changed => Success,
-            ToolChip.Allowed => Success,
-            ToolChip.Cloud => Indigo,
+            ToolChip.ChangedRan => Success,
+            ToolChip.AllowedRan => Success,
+            ToolChip.LookedUp => Indigo,
             _ => Neutral
         } : Neutral;
 

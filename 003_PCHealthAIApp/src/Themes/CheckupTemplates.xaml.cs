@@ -34,7 +34,7 @@ public partial class CheckupTemplates : ResourceDictionary
         Decide(sender, PermissionChoice.AllowOnce);
 
     private void PermissionAllowSession_Click(object sender, RoutedEventArgs e) =>
-        Decide(sender, PermissionChoice.AllowForSession);
+        Decide(sender, PermissionChoice.AllowSession);
 
     private void PermissionDeny_Click(object sender, RoutedEventArgs e) =>
         Decide(sender, PermissionChoice.Deny);

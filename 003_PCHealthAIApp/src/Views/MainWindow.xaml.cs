@@ -201,10 +201,10 @@ public partial class MainWindow : Window
                         var remediation = App.Services.GetRequiredService<IRemediationService>();
                         var result = await remediation.ApplyAsync(new System.Collections.Generic.List<Recommendation>
                         {
-                            new() { ActionId = ActionId.RamFlush, Title = "Auto RAM Flush" }
+                            new() { ActionId = ActionId.FlushStandbyMemory, Title = "Auto RAM Flush" }
                         });
                         var fix = result.FirstOrDefault();
-                        if (fix?.Status == FixStatus.Applied)
+                        if (fix?.Status == FixStatus.Success)
                             Dispatcher.Invoke(() => TrayIcon.ShowBalloonTip(
                                 "PCHealthAI",
                                 $"Auto RAM flush: {fix.AfterMetric}",

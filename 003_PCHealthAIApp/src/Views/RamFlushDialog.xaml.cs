@@ -119,12 +119,12 @@ public partial class RamFlushDialog : Window
         try
         {
             var svc = App.Services.GetRequiredService<IRemediationService>();
-            var featureRec = new Recommendation { ActionId = ActionId.ClearStandbyList, Title = "RAM Flush" };
+            var featureRec = new Recommendation { ActionId = ActionId.FlushStandbyMemory, Title = "RAM Flush" };
             var results = await svc.ApplyAsync(new List<Recommendation> { featureRec });
             var result = results.FirstOrDefault();
 
             // A missing result counts as failure and is reported as "Unknown".
-            if (result != null && result.Status == FixStatus.Applied)
+            if (result != null && result.Status == FixStatus.Success)
             {
                 FlushButton.Content = "Flushed!";
                 // The short pause lets the "Flushed!" text be seen before the refresh rewrites the

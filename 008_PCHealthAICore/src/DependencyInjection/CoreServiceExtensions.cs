@@ -8,6 +8,13 @@ using PCHealthAI.Scanner;
 using PCHealthAI.Scanner.Collectors;
 using PCHealthAI.Core.Services;
 using PCHealthAI.Core.ViewModels;
+using PCHealthAI.Core.ViewModels.Checkup;
+using PCHealthAI.Agent.Connection;
+using PCHealthAI.Agent.Metrics;
+using PCHealthAI.Agent.PowerShell;
+using PCHealthAI.Agent.Tools;
+using PCHealthAI.Classifier;
+using Microsoft.Extensions.Logging;
 
 namespace PCHealthAI.Core.DependencyInjection;
 
@@ -60,7 +67,6 @@ public static class CoreServiceExtensions
         // ── ViewModels (shared pages registered as singletons) ────────────────
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<DashboardViewModel>();
-        services.AddSingleton<AiScanViewModel>();
         services.AddTransient<ScanResultsViewModel>();
         services.AddSingleton<RecommendationsViewModel>();
         services.AddTransient<DiskCleanupViewModel>();
@@ -81,6 +87,36 @@ public static class CoreServiceExtensions
         services.AddTransient<NetworkEditorViewModel>();
         services.AddTransient<Win11CompatViewModel>();
         services.AddTransient<FirewallCheckerViewModel>();
+
+        // ── Checkup: the hub connection, the tool host and the screen ─────────
+        services.AddSingleton(TimeProvider.System);
+        services.AddSingleton<DeviceIdentityStore>(_ => new DeviceIdentityStore());
+        services.AddSingleton<DeviceManifestProvider>();
+        services.AddHttpClient("agent").ConfigurePrimaryHttpMessageHandler(CreateDevCertHandler);
+        services.AddSingleton<IAgentConnection>(sp => new AgentConnection(
+            sp.GetRequiredService<DeviceIdentityStore>(),
+            sp.GetRequiredService<IHttpClientFactory>().CreateClient("agent"),
+            sp.GetRequiredService<ILogger<AgentConnection>>(),
+            sp.GetRequiredService<TimeProvider>(),
+            sp.GetRequiredService<ILoggerFactory>()));
+        services.AddSingleton(_ => ReadOnlyCatalog.Load());
+        services.AddSingleton(_ => ProtectedTargets.Load());
+        services.AddSingleton(PathPolicy.Default);
+        services.AddSingleton<CommandClassifier>();
+        services.AddSingleton(sp => new ReadFileTool(sp.GetRequiredService<PathPolicy>(), LocalEnvironment.Build()));
+        services.AddSingleton<ApprovalRegistry>(sp => new ApprovalRegistry(sp.GetRequiredService<TimeProvider>()));
+        services.AddSingleton<PowerShellRunner>();
+        services.AddSingleton<IToolHost, ToolHost>();
+        // One instance: the shell, the Checkup view and its templates all resolve it. It starts
+        // with the saved "Allow remote checkups" choice; Settings updates it on save.
+        services.AddSingleton(sp =>
+        {
+            var checkup = ActivatorUtilities.CreateInstance<CheckupViewModel>(sp);
+            checkup.AllowRemoteCheckups = sp.GetRequiredService<ISettingsService>().Current.AllowRemoteCheckups;
+            return checkup;
+        });
+        services.AddSingleton<IHealthScoreSource>(sp => sp.GetRequiredService<CheckupViewModel>());
+        services.AddSingleton<MetricsReporter>();
 
         return services;
     }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using PCHealthAI.Domain.Models;
+using PCHealthAI.Infrastructure.Settings;
 
 namespace PCHealthAI.Core.Services;
 
@@ -14,10 +15,10 @@ public class AutoUpdateService : IAutoUpdateService
 
     public event Action<UpdateCheckResult>? UpdateAvailable;
 
-    public AutoUpdateService(HttpClient httpClient)
+    public AutoUpdateService(HttpClient httpClient, ISettingsService settings)
     {
         _httpClient = httpClient;
-        _serverUrl = "https://server.example:5443";
+        _serverUrl = settings.Current.ServerUrl;
     }
 
     public void StartBackgroundChecks()

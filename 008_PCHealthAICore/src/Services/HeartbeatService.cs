@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Net.NetworkInformation;
 using PCHealthAI.Domain.Models;
+using PCHealthAI.Infrastructure.Settings;
 
 namespace PCHealthAI.Core.Services;
 
@@ -8,6 +9,7 @@ public class HeartbeatService : IHeartbeatService
 {
     private readonly HttpClient _httpClient;
     private readonly IScanDataService _scanDataService;
+    private readonly ISettingsService _settings;
     private Timer? _timer;
     private int _healthScore;
     private double _cpuUsage;
@@ -18,10 +20,11 @@ public class HeartbeatService : IHeartbeatService
 
     public event Action<RemoteCommand>? CommandReceived;
 
-    public HeartbeatService(HttpClient httpClient, IScanDataService scanDataService)
+    public HeartbeatService(HttpClient httpClient, IScanDataService scanDataService, ISettingsService settings)
     {
         _httpClient = httpClient;
         _scanDataService = scanDataService;
+        _settings = settings;
     }
 
     public void Start()
@@ -60,7 +63,7 @@ public class HeartbeatService : IHeartbeatService
     {
         try
         {
-            var heartbeat = new ClientHeartbeat
+            var heartbeat = new ClientInfo
             {
                 Hostname = Environment.MachineName,
                 Version = "2.3.0",
@@ -76,7 +79,7 @@ public class HeartbeatService : IHeartbeatService
             };
 
             var response = await _httpClient.PostAsJsonAsync(
-                "https://server.example:5443/api/fleet/heartbeat", heartbeat);
+                $"{_settings.Current.ServerUrl}/api/fleet/heartbeat", heartbeat);
 
             if (response.IsSuccessStatusCode)
             {

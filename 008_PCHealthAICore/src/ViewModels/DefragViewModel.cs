@@ -71,7 +71,7 @@ public partial class DefragViewModel : ViewModelBase
 
         var rec = new Recommendation
         {
-            ActionId = ActionId.Defrag,
+            ActionId = ActionId.DefragOptimize,
             Title = $"Optimize {driveLetter}",
             Parameters = new() 
             { 
@@ -86,7 +86,7 @@ public partial class DefragViewModel : ViewModelBase
         
         foreach (var res in results)
         {
-            var icon = res.Status == FixStatus.Succeeded ? "OK" : res.Status.ToString();
+            var icon = res.Status == FixStatus.Success ? "OK" : res.Status.ToString();
             Log.Add($"[{DateTime.Now:HH:mm:ss}] [{icon}] {res.Message}");
         }
 

@@ -214,10 +214,10 @@ public partial class DiskCleanupViewModel : ViewModelBase
             recommendations.Add(new Recommendation { ActionId = ActionId.CleanBrowserCache, Title = "Clean Browser Cache" });
 
         if (CleanRecycleBin)
-            recommendations.Add(new Recommendation { ActionId = ActionId.EmptyRecycleBin, Title = "Empty Recycle Bin" });
+            recommendations.Add(new Recommendation { ActionId = ActionId.CleanRecycleBin, Title = "Empty Recycle Bin" });
 
         if (CleanWindowsUpdate)
-            recommendations.Add(new Recommendation { ActionId = ActionId.CleanWindowsUpdateCache, Title = "Clean Windows Update Cache" });
+            recommendations.Add(new Recommendation { ActionId = ActionId.CleanWindowsUpdate, Title = "Clean Windows Update Cache" });
 
         // The flag is reset here by hand because this early return happens before the try/finally
         // that normally clears it.
@@ -253,10 +253,10 @@ public partial class DiskCleanupViewModel : ViewModelBase
                 if (CleanBrowserCache && results.Any(r => r.ActionId == ActionId.CleanBrowserCache && r.Status == FixStatus.Success))
                     BrowserCacheSizeMb = 0;
 
-                if (CleanRecycleBin && results.Any(r => r.ActionId == ActionId.EmptyRecycleBin && r.Status == FixStatus.Success))
+                if (CleanRecycleBin && results.Any(r => r.ActionId == ActionId.CleanRecycleBin && r.Status == FixStatus.Success))
                     RecycleBinSizeMb = 0;
 
-                if (CleanWindowsUpdate && results.Any(r => r.ActionId == ActionId.CleanWindowsUpdateCache && r.Status == FixStatus.Success))
+                if (CleanWindowsUpdate && results.Any(r => r.ActionId == ActionId.CleanWindowsUpdate && r.Status == FixStatus.Success))
                     WindowsUpdateCacheSizeMb = 0;
 
                 RecalculateTotal();

@@ -105,12 +105,12 @@ namespace PCHealthAI.Core.ViewModels
                 var results = await Task.Run(() => _remediationService.ApplyAsync(new List<Recommendation> { rec }));
                 foreach (var r in results)
                 {
-                    var status = r.Status == FixStatus.Applied ? "OK" : r.Status.ToString();
+                    var status = r.Status == FixStatus.Success ? "OK" : r.Status.ToString();
                     Log.Add($"[{DateTime.Now:HH:mm:ss}] [{status}] {r.Message}");
                 }
 
                 // Counts as success if any result was applied, not all of them.
-                var enabled = results.Any(r => r.Status == FixStatus.Applied);
+                var enabled = results.Any(r => r.Status == FixStatus.Success);
                 Log.Add($"[{DateTime.Now:HH:mm:ss}] {(enabled ? "Firewall enabled successfully. Verifying..." : "Failed to enable firewall.")}");
 
                 // Re-check

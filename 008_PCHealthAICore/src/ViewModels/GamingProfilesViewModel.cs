@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
-using PCHealthAI.Domain.Interfaces;
 using PCHealthAI.Domain.Models;
 
 namespace PCHealthAI.Core.ViewModels;

@@ -141,12 +141,12 @@ public partial class GpuOptimizerViewModel : ViewModelBase
 
         try
         {
-            var rec = new Recommendation { ActionId = ActionId.GpuSetPerformanceMode, Title = "Set NVIDIA Performance Mode" };
+            var rec = new Recommendation { ActionId = ActionId.SetNvidiaPerformanceMode, Title = "Set NVIDIA Performance Mode" };
             var results = await Task.Run(() => _remediationService.ApplyAsync([rec]));
 
             foreach (var result in results)
             {
-                var prefix = result.Status == FixStatus.Applied ? "OK" : result.Status.ToString();
+                var prefix = result.Status == FixStatus.Success ? "OK" : result.Status.ToString();
                 Log.Add($"[{DateTime.Now:HH:mm:ss}] [{prefix}] {result.Message}");
                 if (result.Error is not null)
                     Log.Add($"[{DateTime.Now:HH:mm:ss}] Detail: {result.Error}");
@@ -154,7 +154,7 @@ public partial class GpuOptimizerViewModel : ViewModelBase
 
             // All() returns true for an empty result list, so no results still gives the success
             // notice.
-            if (results.All(r => r.Status == FixStatus.Applied))
+            if (results.All(r => r.Status == FixStatus.Success))
                 _notificationService.Show("NVIDIA performance mode enabled.", NotificationType.Success);
             else
                 _notificationService.Show("Performance mode had issues. Check the log.", NotificationType.Warning);
@@ -183,7 +183,7 @@ public partial class GpuOptimizerViewModel : ViewModelBase
         {
             var rec = new Recommendation
             {
-                ActionId = ActionId.GpuSetPowerLimit,
+                ActionId = ActionId.SetNvidiaPowerLimit,
                 Title = $"Set GPU Power Limit to {PowerLimitWatts:F0}W",
                 Parameters = new Dictionary<string, string> { ["PowerLimitWatts"] = PowerLimitWatts.ToString("F0") }
             };
@@ -191,7 +191,7 @@ public partial class GpuOptimizerViewModel : ViewModelBase
 
             foreach (var result in results)
             {
-                var prefix = result.Status == FixStatus.Applied ? "OK" : result.Status.ToString();
+                var prefix = result.Status == FixStatus.Success ? "OK" : result.Status.ToString();
                 Log.Add($"[{DateTime.Now:HH:mm:ss}] [{prefix}] {result.Message}");
                 if (!string.IsNullOrEmpty(result.AfterMetric))
                     Log.Add($"[{DateTime.Now:HH:mm:ss}] {result.AfterMetric}");
@@ -199,7 +199,7 @@ public partial class GpuOptimizerViewModel : ViewModelBase
                     Log.Add($"[{DateTime.Now:HH:mm:ss}] Detail: {result.Error}");
             }
 
-            if (results.All(r => r.Status == FixStatus.Applied))
+            if (results.All(r => r.Status == FixStatus.Success))
                 _notificationService.Show($"GPU power limit set to {PowerLimitWatts:F0}W.", NotificationType.Success);
             else
                 _notificationService.Show("Power limit change had issues. Check the log.", NotificationType.Warning);

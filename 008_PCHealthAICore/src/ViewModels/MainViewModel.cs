@@ -122,6 +122,7 @@ public partial class MainViewModel : ViewModelBase
     {
         StatusMessage = "Initializing...";
         await Task.Delay(100);
+        LoadShellSettings();
 
         _autoUpdateService.StartBackgroundChecks();
 

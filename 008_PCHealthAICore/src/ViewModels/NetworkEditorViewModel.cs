@@ -104,8 +104,8 @@ public partial class NetworkEditorViewModel : ViewModelBase
                     Name        = iface.Name,
                     Description = iface.Description,
                     MacAddress  = iface.GetPhysicalAddress().ToString(),
-                    SpeedMbps   = (long)(iface.Speed / 1_000_000),
-                    IsConnected = iface.OperationalStatus == OperationalStatus.Up,
+                    LinkSpeedMbps = (long)(iface.Speed / 1_000_000),
+                    IsEnabled = iface.OperationalStatus == OperationalStatus.Up,
                     IpAddress   = ipv4?.Address.ToString() ?? "",
                     SubnetMask  = ipv4?.IPv4Mask?.ToString() ?? "",
                     AdapterType = iface.NetworkInterfaceType.ToString(),
@@ -158,7 +158,7 @@ public partial class NetworkEditorViewModel : ViewModelBase
         {
             var rec = new Recommendation
             {
-                ActionId = ActionId.NetSetStaticIp,
+                ActionId = ActionId.SetStaticIp,
                 Title = $"Set static IP on {SelectedAdapter.Name}",
                 Parameters = new Dictionary<string, string>
                 {
@@ -194,7 +194,7 @@ public partial class NetworkEditorViewModel : ViewModelBase
         {
             var rec = new Recommendation
             {
-                ActionId = ActionId.NetSetDhcp,
+                ActionId = ActionId.SetDhcp,
                 Title = $"Enable DHCP on {SelectedAdapter.Name}",
                 Parameters = new Dictionary<string, string> { ["adapterName"] = SelectedAdapter.Name },
             };
@@ -219,7 +219,7 @@ public partial class NetworkEditorViewModel : ViewModelBase
         {
             var rec = new Recommendation
             {
-                ActionId = ActionId.NetSetDns,
+                ActionId = ActionId.SetDnsServers,
                 Title = $"Set DNS on {SelectedAdapter.Name}",
                 Parameters = new Dictionary<string, string>
                 {
@@ -245,8 +245,8 @@ public partial class NetworkEditorViewModel : ViewModelBase
         if (SelectedAdapter is null) return;
         // The action is chosen from the last enumerated state, so a stale IsConnected sends the
         // opposite command; RefreshAdapters afterwards resyncs it.
-        bool currentlyUp = SelectedAdapter.IsConnected;
-        var actionId = currentlyUp ? ActionId.NetAdapterDisable : ActionId.NetAdapterEnable;
+        bool currentlyUp = SelectedAdapter.IsEnabled;
+        var actionId = currentlyUp ? ActionId.DisableAdapter : ActionId.EnableAdapter;
         var verb = currentlyUp ? "Disabling" : "Enabling";
         IsApplying = true;
         Log.Add($"[{DateTime.Now:HH:mm:ss}] {verb} {SelectedAdapter.Name}...");
@@ -280,10 +280,10 @@ public partial class NetworkEditorViewModel : ViewModelBase
     {
         foreach (var r in results)
         {
-            var tag = r.Status == FixStatus.Applied ? "OK" : r.Status.ToString();
+            var tag = r.Status == FixStatus.Success ? "OK" : r.Status.ToString();
             Log.Add($"[{DateTime.Now:HH:mm:ss}] [{tag}] {r.Message}");
         }
-        bool allOk = results.All(r => r.Status == FixStatus.Applied);
+        bool allOk = results.All(r => r.Status == FixStatus.Success);
         Log.Add($"[{DateTime.Now:HH:mm:ss}] {(allOk ? "Done — changes applied successfully." : "Done — some operations had issues. Check log above.")}");
         if (allOk)
             _notificationService.Show("Network changes applied successfully.", NotificationType.Success);

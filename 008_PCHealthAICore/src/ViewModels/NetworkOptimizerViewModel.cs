@@ -56,7 +56,7 @@ public partial class NetworkOptimizerViewModel : ViewModelBase
             {
                 new() { ActionId = ActionId.FlushDns, Title = "Flush DNS Cache" },
                 new() { ActionId = ActionId.DisableNagle, Title = "Disable Nagle's Algorithm" },
-                new() { ActionId = ActionId.DisableNetworkThrottle, Title = "Disable Network Throttling" },
+                new() { ActionId = ActionId.DisableNetworkThrottling, Title = "Disable Network Throttling" },
                 new() { ActionId = ActionId.TcpTuning, Title = "TCP Stack Tuning" }
             };
 

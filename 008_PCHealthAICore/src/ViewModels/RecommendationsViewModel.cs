@@ -183,7 +183,7 @@ public partial class RecommendationsViewModel : ViewModelBase
 
             foreach (var result in results)
             {
-                var statusIcon = result.Status == FixStatus.Applied ? "OK" : result.Status.ToString();
+                var statusIcon = result.Status == FixStatus.Success ? "OK" : result.Status.ToString();
                 var metricText = !string.IsNullOrEmpty(result.AfterMetric) ? $" - {result.AfterMetric}" : "";
 
                 FixLog.Add($"[{DateTime.Now:HH:mm:ss}] [{statusIcon}] {result.Message}{metricText}");
@@ -202,7 +202,7 @@ public partial class RecommendationsViewModel : ViewModelBase
                 });
             }
 
-            var successCount = results.Count(r => r.Status == FixStatus.Applied);
+            var successCount = results.Count(r => r.Status == FixStatus.Success);
             FixLog.Add($"[{DateTime.Now:HH:mm:ss}] Completed: {successCount}/{results.Count} fixes applied.");
             // With three results and two applied, this reads "2/3 fixes applied" and the
             // notification is a Warning; only a full success gives Success.

@@ -86,7 +86,7 @@ namespace PCHealthAI.Core.ViewModels
                     Issues.Add(r);
 
                 OrphanedUninstallCount = results.Count(i => i.IssueType == RegistryIssueType.OrphanedUninstall);
-                BrokenFileRefCount = results.Count(i => i.IssueType == RegistryIssueType.BrokenFileRef);
+                BrokenFileRefCount = results.Count(i => i.IssueType == RegistryIssueType.BrokenFileAssociation);
                 InvalidComCount = results.Count(i => i.IssueType == RegistryIssueType.InvalidCom);
                 StaleMuiCacheCount = results.Count(i => i.IssueType == RegistryIssueType.StaleMuiCache);
                 ObsoleteAppPathCount = results.Count(i => i.IssueType == RegistryIssueType.ObsoleteAppPath);
@@ -141,7 +141,7 @@ namespace PCHealthAI.Core.ViewModels
                         };
                         return new Recommendation
                         {
-                            ActionId = ActionId.CleanRegistry,
+                            ActionId = ActionId.CleanRegistryKey,
                             Title = "Clean: " + issue.KeyPath,
                             Parameters = p
                         };
@@ -157,9 +157,9 @@ namespace PCHealthAI.Core.ViewModels
                 {
                     var r = fixResults[i];
                     // Verified is shown as "OK". Every other status is shown by its enum name.
-                    var statusLabel = r.Status == FixStatus.Verified ? "OK" : r.Status.ToString();
+                    var statusLabel = r.Status == FixStatus.Success ? "OK" : r.Status.ToString();
                     Log.Add($"[{DateTime.Now:HH:mm:ss}] [{statusLabel}] {r.Message}");
-                    if (r.Status == FixStatus.Verified)
+                    if (r.Status == FixStatus.Success)
                     {
                         fixedCount++;
                         // Only verified fixes leave the list. Failed or unverified issues stay
@@ -172,7 +172,7 @@ namespace PCHealthAI.Core.ViewModels
                 // some of the selected items were removed.
                 TotalIssueCount = Issues.Count;
                 OrphanedUninstallCount = Issues.Count(i => i.IssueType == RegistryIssueType.OrphanedUninstall);
-                BrokenFileRefCount = Issues.Count(i => i.IssueType == RegistryIssueType.BrokenFileRef);
+                BrokenFileRefCount = Issues.Count(i => i.IssueType == RegistryIssueType.BrokenFileAssociation);
                 InvalidComCount = Issues.Count(i => i.IssueType == RegistryIssueType.InvalidCom);
                 StaleMuiCacheCount = Issues.Count(i => i.IssueType == RegistryIssueType.StaleMuiCache);
                 ObsoleteAppPathCount = Issues.Count(i => i.IssueType == RegistryIssueType.ObsoleteAppPath);

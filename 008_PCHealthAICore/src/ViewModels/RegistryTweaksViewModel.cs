@@ -99,13 +99,13 @@ public partial class RegistryTweaksViewModel : ViewModelBase
     {
         var recs = new List<Recommendation>();
         if (!TweakStatus.GameBarDisabled) recs.Add(new Recommendation { ActionId = ActionId.DisableGameBar, Title = "Disable Game Bar" });
-        if (!TweakStatus.GameDvrDisabled) recs.Add(new Recommendation { ActionId = ActionId.DisableGameDvr, Title = "Disable Game DVR" });
+        if (!TweakStatus.GameDvrDisabled) recs.Add(new Recommendation { ActionId = ActionId.DisableGameDVR, Title = "Disable Game DVR" });
         if (!TweakStatus.FullscreenOptimizationsDisabled) recs.Add(new Recommendation { ActionId = ActionId.DisableFullscreenOptimizations, Title = "Disable Fullscreen Optimizations" });
         if (!TweakStatus.GpuSchedulingEnabled) recs.Add(new Recommendation { ActionId = ActionId.SetGpuScheduling, Title = "Enable Hardware GPU Scheduling" });
-        if (!TweakStatus.NagleDisabled) recs.Add(new Recommendation { ActionId = ActionId.DisableNagleAlgorithm, Title = "Disable Nagle's Algorithm" });
+        if (!TweakStatus.NagleDisabled) recs.Add(new Recommendation { ActionId = ActionId.DisableNagle, Title = "Disable Nagle's Algorithm" });
         if (!TweakStatus.NetworkThrottlingDisabled) recs.Add(new Recommendation { ActionId = ActionId.DisableNetworkThrottling, Title = "Disable Network Throttling" });
         if (!TweakStatus.CortanaDisabled) recs.Add(new Recommendation { ActionId = ActionId.DisableCortana, Title = "Disable Cortana" });
-        if (!TweakStatus.TelemetryDisabled) recs.Add(new Recommendation { ActionId = ActionId.DisableWindowsTelemetry, Title = "Disable Telemetry" });
+        if (!TweakStatus.TelemetryDisabled) recs.Add(new Recommendation { ActionId = ActionId.DisableTelemetry, Title = "Disable Telemetry" });
         if (!TweakStatus.SuperfetchDisabled) recs.Add(new Recommendation { ActionId = ActionId.DisableSuperfetch, Title = "Disable Superfetch/SysMain" });
 
         // When nothing is pending, the message is appended without clearing the earlier log and
@@ -132,29 +132,29 @@ public partial class RegistryTweaksViewModel : ViewModelBase
 
             foreach (var r in results)
             {
-                var statusStr = r.Status == FixStatus.Succeeded ? "OK" : r.Status.ToString();
+                var statusStr = r.Status == FixStatus.Success ? "OK" : r.Status.ToString();
                 Log.Add($"[{DateTime.Now:HH:mm:ss}] [{statusStr}] {r.Message}");
             }
 
-            int success = results.Count(r => r.Status == FixStatus.Succeeded);
+            int success = results.Count(r => r.Status == FixStatus.Success);
             Log.Add($"[{DateTime.Now:HH:mm:ss}] Done: {success}/{results.Count} tweaks applied.");
 
             // Only tweaks that actually succeeded flip their flag; failed or skipped ones stay
             // pending and are offered again on the next run.
             if (success > 0)
             {
-                foreach (var r in results.Where(r => r.Status == FixStatus.Succeeded))
+                foreach (var r in results.Where(r => r.Status == FixStatus.Success))
                 {
                     switch (r.ActionId)
                     {
                         case ActionId.DisableGameBar: TweakStatus.GameBarDisabled = true; break;
-                        case ActionId.DisableGameDvr: TweakStatus.GameDvrDisabled = true; break;
+                        case ActionId.DisableGameDVR: TweakStatus.GameDvrDisabled = true; break;
                         case ActionId.DisableFullscreenOptimizations: TweakStatus.FullscreenOptimizationsDisabled = true; break;
                         case ActionId.SetGpuScheduling: TweakStatus.GpuSchedulingEnabled = true; break;
-                        case ActionId.DisableNagleAlgorithm: TweakStatus.NagleDisabled = true; break;
+                        case ActionId.DisableNagle: TweakStatus.NagleDisabled = true; break;
                         case ActionId.DisableNetworkThrottling: TweakStatus.NetworkThrottlingDisabled = true; break;
                         case ActionId.DisableCortana: TweakStatus.CortanaDisabled = true; break;
-                        case ActionId.DisableWindowsTelemetry: TweakStatus.TelemetryDisabled = true; break;
+                        case ActionId.DisableTelemetry: TweakStatus.TelemetryDisabled = true; break;
                         case ActionId.DisableSuperfetch: TweakStatus.SuperfetchDisabled = true; break;
                     }
                 }
@@ -188,13 +188,13 @@ public partial class RegistryTweaksViewModel : ViewModelBase
         var (actionId, title) = tweakName switch
         {
             "GameBar" => (ActionId.DisableGameBar, "Disable Game Bar"),
-            "GameDvr" => (ActionId.DisableGameDvr, "Disable Game DVR"),
+            "GameDvr" => (ActionId.DisableGameDVR, "Disable Game DVR"),
             "FullscreenOpt" => (ActionId.DisableFullscreenOptimizations, "Disable Fullscreen Optimizations"),
             "GpuScheduling" => (ActionId.SetGpuScheduling, "Enable Hardware GPU Scheduling"),
-            "Nagle" => (ActionId.DisableNagleAlgorithm, "Disable Nagle's Algorithm"),
+            "Nagle" => (ActionId.DisableNagle, "Disable Nagle's Algorithm"),
             "NetworkThrottling" => (ActionId.DisableNetworkThrottling, "Disable Network Throttling"),
             "Cortana" => (ActionId.DisableCortana, "Disable Cortana"),
-            "Telemetry" => (ActionId.DisableWindowsTelemetry, "Disable Telemetry"),
+            "Telemetry" => (ActionId.DisableTelemetry, "Disable Telemetry"),
             "Superfetch" => (ActionId.DisableSuperfetch, "Disable Superfetch/SysMain"),
             _ => (ActionId.NoAction, "")
         };
@@ -216,20 +216,20 @@ public partial class RegistryTweaksViewModel : ViewModelBase
 
             foreach (var result in results)
             {
-                var statusStr = result.Status == FixStatus.Succeeded ? "OK" : result.Status.ToString();
+                var statusStr = result.Status == FixStatus.Success ? "OK" : result.Status.ToString();
                 Log.Add($"[{DateTime.Now:HH:mm:ss}] [{statusStr}] {result.Message}");
-                if (result.Status == FixStatus.Succeeded)
+                if (result.Status == FixStatus.Success)
                 {
                     switch (result.ActionId)
                     {
                         case ActionId.DisableGameBar: TweakStatus.GameBarDisabled = true; break;
-                        case ActionId.DisableGameDvr: TweakStatus.GameDvrDisabled = true; break;
+                        case ActionId.DisableGameDVR: TweakStatus.GameDvrDisabled = true; break;
                         case ActionId.DisableFullscreenOptimizations: TweakStatus.FullscreenOptimizationsDisabled = true; break;
                         case ActionId.SetGpuScheduling: TweakStatus.GpuSchedulingEnabled = true; break;
-                        case ActionId.DisableNagleAlgorithm: TweakStatus.NagleDisabled = true; break;
+                        case ActionId.DisableNagle: TweakStatus.NagleDisabled = true; break;
                         case ActionId.DisableNetworkThrottling: TweakStatus.NetworkThrottlingDisabled = true; break;
                         case ActionId.DisableCortana: TweakStatus.CortanaDisabled = true; break;
-                        case ActionId.DisableWindowsTelemetry: TweakStatus.TelemetryDisabled = true; break;
+                        case ActionId.DisableTelemetry: TweakStatus.TelemetryDisabled = true; break;
                         case ActionId.DisableSuperfetch: TweakStatus.SuperfetchDisabled = true; break;
                     }
                     // Raised per succeeded result because the flags are mutated in place rather
@@ -241,8 +241,8 @@ public partial class RegistryTweaksViewModel : ViewModelBase
 
             // An empty result list falls through to the failure branch with "Unknown error".
             var r = results.FirstOrDefault();
-            Log.Add($"[{DateTime.Now:HH:mm:ss}] {(r != null && r.Status == FixStatus.Succeeded ? $"Done: {title} applied." : $"Failed: {r?.Error ?? "Unknown error"}")}");
-            if (r != null && r.Status == FixStatus.Succeeded)
+            Log.Add($"[{DateTime.Now:HH:mm:ss}] {(r != null && r.Status == FixStatus.Success ? $"Done: {title} applied." : $"Failed: {r?.Error ?? "Unknown error"}")}");
+            if (r != null && r.Status == FixStatus.Success)
             {
                 _notificationService.Show($"{title} applied successfully.", NotificationType.Success);
             }

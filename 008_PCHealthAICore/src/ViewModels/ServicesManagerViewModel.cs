@@ -270,7 +270,7 @@ public partial class ServicesManagerViewModel : ViewModelBase
         // The direction is chosen from the cached Status text. Only "Running" leads to a stop;
         // every other state, such as Paused or StartPending, leads to a start.
         var action = serviceItem.Status == "Running" ? "Stopping" : "Starting";
-        var actionId = serviceItem.Status == "Running" ? ActionId.StopService : ActionId.StartService;
+        var actionId = serviceItem.Status == "Running" ? ActionId.DisableService : ActionId.EnableService;
 
         IsToggling = true;
         StatusMessage = $"{action} {serviceItem.DisplayName}...";
@@ -282,7 +282,7 @@ public partial class ServicesManagerViewModel : ViewModelBase
             var rec = new Recommendation
             {
                 ActionId = actionId,
-                Title = $"{(actionId == ActionId.StopService ? "Disable" : "Enable")} {serviceItem.DisplayName}",
+                Title = $"{(actionId == ActionId.DisableService ? "Disable" : "Enable")} {serviceItem.DisplayName}",
                 Parameters = new Dictionary<string, string> { ["serviceName"] = serviceName }
             };
 
@@ -293,9 +293,9 @@ public partial class ServicesManagerViewModel : ViewModelBase
             var result = results.FirstOrDefault();
             // A missing result is treated the same as a failed one, and the message falls back to
             // "Unknown error".
-            if (result != null && result.Status == FixStatus.Applied)
+            if (result != null && result.Status == FixStatus.Success)
             {
-                StatusMessage = $"{serviceItem.DisplayName} {(actionId == ActionId.StopService ? "stopped" : "started")} successfully.";
+                StatusMessage = $"{serviceItem.DisplayName} {(actionId == ActionId.DisableService ? "stopped" : "started")} successfully.";
             }
             else
             {

@@ -21,10 +21,18 @@ public partial class SettingsViewModel : ViewModelBase
     [ObservableProperty] private string _licenseKey = "";
     [ObservableProperty] private string _licenseStatus = "Unregistered - Free Edition";
     [ObservableProperty] private bool _isLicensed;
+    [ObservableProperty] private bool _allowRemoteCheckups = true;
 
     public SettingsViewModel(ISettingsService settingsService)
     {
         _settingsService = settingsService;
+    }
+
+    private readonly Checkup.CheckupViewModel? _checkup;
+
+    public SettingsViewModel(ISettingsService settingsService, Checkup.CheckupViewModel checkup) : this(settingsService)
+    {
+        _checkup = checkup;
     }
 
     public override Task InitializeAsync()
@@ -36,6 +44,7 @@ public partial class SettingsViewModel : ViewModelBase
         DataRetentionDays = settings.DataRetentionDays;
         MinimizeToTray = settings.MinimizeToTray;
         ShowNotifications = settings.ShowNotifications;
+        AllowRemoteCheckups = settings.AllowRemoteCheckups;
         LicenseKey = settings.AuthToken ?? "";
         if (!string.IsNullOrEmpty(LicenseKey))
         {
@@ -69,6 +78,9 @@ public partial class SettingsViewModel : ViewModelBase
             s.DataRetentionDays = DataRetentionDays;
             s.MinimizeToTray = MinimizeToTray;
             s.ShowNotifications = ShowNotifications;
+            s.AllowRemoteCheckups = AllowRemoteCheckups;
         });
+        // The Checkup screen's auto-decline reads its own copy of the setting.
+        if (_checkup is not null) _checkup.AllowRemoteCheckups = AllowRemoteCheckups;
     }
 }
