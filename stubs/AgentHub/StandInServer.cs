@@ -1,4 +1,6 @@
+using System.Security.Cryptography;
 using System.Text.Json;
+using PCHealthAI.Domain.Models;
 using Microsoft.AspNetCore.SignalR;
 using PCHealthAI.Domain.Agent;
 
@@ -39,6 +41,28 @@ public static class StandInServer
             _ = Task.Run(() => session.Script!.RunForAdminAsync(admin ?? "Admin"));
             return Results.Json(new { sessionId = session.Id }, AgentJson.Options);
         });
+        // Updates: with --UpdateFile and --UpdateVersion set, that file is offered as the new
+        // installer, with its SHA-256; otherwise there is no update.
+        app.MapGet("/api/update/check", (HttpRequest request) =>
+        {
+            var file = app.Configuration["UpdateFile"];
+            var version = app.Configuration["UpdateVersion"];
+            if (string.IsNullOrEmpty(file) || string.IsNullOrEmpty(version) || !File.Exists(file))
+                return Results.Json(new UpdateCheckResult());
+            return Results.Json(new UpdateCheckResult
+            {
+                IsUpdateAvailable = version != request.Query["currentVersion"],
+                LatestVersion = version,
+                DownloadUrl = $"{request.Scheme}://{request.Host}/api/update/download",
+                Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file))).ToLowerInvariant(),
+                ReleaseNotes = $"PCHealthAI {version}",
+                Changelog = [new ChangelogEntry { Version = version, Description = "Served by the stand-in hub." }],
+            });
+        });
+        app.MapGet("/api/update/download", () =>
+            app.Configuration["UpdateFile"] is { Length: > 0 } file && File.Exists(file)
+                ? Results.File(file, "application/octet-stream", Path.GetFileName(file))
+                : Results.NotFound());
         var state = app.Services.GetRequiredService<HubState>();
         state.ReadFilePath = app.Configuration["ReadFile"];
         // --DevicesFile "" keeps devices in memory only, as the tests do.
