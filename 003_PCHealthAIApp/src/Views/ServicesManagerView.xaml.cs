@@ -11,5 +11,7 @@ public partial class ServicesManagerView : UserControl
         InitializeComponent();
         // The view model comes from the app's service container.
         DataContext = App.Services.GetRequiredService<ServicesManagerViewModel>();
+        // Nothing else lists the services: the page loads them when shown.
+        Loaded += (_, _) => ((ServicesManagerViewModel)DataContext).LoadServicesCommand.Execute(null);
     }
 }

@@ -11,6 +11,8 @@ public partial class SettingsView : UserControl
     {
         InitializeComponent();
         DataContext = App.Services.GetRequiredService<SettingsViewModel>();
+        // Nothing else loads the saved settings into the page.
+        Loaded += async (_, _) => await ((SettingsViewModel)DataContext).InitializeAsync();
     }
 
     private void Website_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
