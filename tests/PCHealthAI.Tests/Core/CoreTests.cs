@@ -185,7 +185,7 @@ public class CheckupViewModelTests
         var tools = vm.Transcript.OfType<ToolCardItem>().ToList();
         Assert.Contains(tools, t => t.Chip == ToolChip.ChangedRan);
         Assert.Contains(tools, t => t.Chip == ToolChip.Denied);
-        var summary = vm.Transcript.OfType<SummaryCardItem>().Single().Payload;
+        var summary = vm.Transcript.OfType<SummaryCardItem>().Single().Payload!;
         Assert.Contains(summary.NeedsYourCall, c => c.Detail.Contains("denied"));
         Assert.True(File.Exists(vm.LastCheckupPath));
 
