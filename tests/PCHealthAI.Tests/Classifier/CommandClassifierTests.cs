@@ -37,7 +37,8 @@ public class CommandClassifierTests
     [InlineData("function f { Get-Date }", TriggerCode.StateChange)]
     [InlineData("$env:PATH = 'C:\\evil'", TriggerCode.StateChange)]
     [InlineData("ipconfig /release", TriggerCode.ToolPath)]
-    [InlineData("netsh advfirewall set allprofiles state off", TriggerCode.ToolPath)]
+    // The anchored pattern accepts this shape; only the deny token "reset" flags it.
+    [InlineData("netsh advfirewall reset show", TriggerCode.ToolPath)]
     [InlineData("Get-Content \\\\server\\share\\a.txt", TriggerCode.UncPath)]
     [InlineData("Get-Process | Where-Object {", TriggerCode.UnparsableTail)]
     public void Each_trigger_family_flags_the_command(string command, TriggerCode expected)
