@@ -36,17 +36,21 @@ public partial class App : Application
 
         var connection = Services.GetRequiredService<IAgentConnection>();
         var manifests = Services.GetRequiredService<DeviceManifestProvider>();
-        Services.GetRequiredService<CheckupViewModel>().RetryConnection = async () =>
-            await connection.StartAsync(manifests.Current ?? await manifests.BuildAsync(), CancellationToken.None);
+        Services.GetRequiredService<CheckupViewModel>().RetryConnection = () => ConnectAsync(connection, manifests);
         Services.GetRequiredService<MetricsReporter>().Start();
+        await ConnectAsync(connection, manifests);
+    }
+
+    private static async Task ConnectAsync(IAgentConnection connection, DeviceManifestProvider manifests)
+    {
         try
         {
-            await connection.StartAsync(await manifests.BuildAsync(), CancellationToken.None);
+            await connection.StartAsync(manifests.Current ?? await manifests.BuildAsync(), CancellationToken.None);
         }
         catch (Exception ex)
         {
             // The connection keeps retrying on its own; the Checkup screen shows it offline meanwhile.
-            LoggingService.Logger.Warning(ex, "The agent hub could not be reached at start");
+            LoggingService.Logger.Warning(ex, "The agent hub could not be reached");
         }
     }
 }
