@@ -6,7 +6,7 @@ namespace PCHealthAI.Classifier;
 
 /// <summary>
 /// Decides whether a PowerShell command is provably read-only. Every reason found is collected as a
-/// Trigger. An empty trigger list yields a ReadOnly verdict, and anything else yields a Hazard
+/// Trigger. An empty trigger list yields a ReadOnly verdict, and anything else yields a NeedsPermission
 /// verdict with a plain-language reason.
 /// </summary>
 public sealed class CommandClassifier

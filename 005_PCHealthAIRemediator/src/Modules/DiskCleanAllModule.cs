@@ -56,7 +56,7 @@ public class DiskCleanAllModule : IFixModule
             }
         }
 
-        // One child that succeeds is enough for Applied; errors from the others are then dropped.
+        // One child that succeeds is enough for Success; errors from the others are then dropped.
         if (succeeded > 0)
         {
             result.Status = FixStatus.Success;

@@ -47,7 +47,7 @@ public class FirewallModule : IFixModule
                 }
             }
 
-            // Applied is set without checking the exit codes or collected outputs, so a netsh call
+            // Success is set without checking the exit codes or collected outputs, so a netsh call
             // that ran but failed still reports success.
             result.Status = FixStatus.Success;
             result.Message = "Windows Firewall enabled on all profiles (Domain, Private, Public)";

@@ -243,7 +243,7 @@ public partial class NetworkEditorViewModel : ViewModelBase
     private async Task ToggleAdapterAsync()
     {
         if (SelectedAdapter is null) return;
-        // The action is chosen from the last enumerated state, so a stale IsConnected sends the
+        // The action is chosen from the last enumerated state, so a stale IsEnabled sends the
         // opposite command; RefreshAdapters afterwards resyncs it.
         bool currentlyUp = SelectedAdapter.IsEnabled;
         var actionId = currentlyUp ? ActionId.DisableAdapter : ActionId.EnableAdapter;
@@ -274,7 +274,7 @@ public partial class NetworkEditorViewModel : ViewModelBase
 
     /// <summary>
     /// Writes one log line per result and then a summary. A result counts as successful only if its
-    /// status is Applied, and an empty list counts as all OK.
+    /// status is Success, and an empty list counts as all OK.
     /// </summary>
     private void LogResults(List<FixResult> results)
     {

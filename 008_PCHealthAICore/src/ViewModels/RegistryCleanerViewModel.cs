@@ -156,7 +156,7 @@ namespace PCHealthAI.Core.ViewModels
                 for (var i = 0; i < fixResults.Count; i++)
                 {
                     var r = fixResults[i];
-                    // Verified is shown as "OK". Every other status is shown by its enum name.
+                    // Success is shown as "OK". Every other status is shown by its enum name.
                     var statusLabel = r.Status == FixStatus.Success ? "OK" : r.Status.ToString();
                     Log.Add($"[{DateTime.Now:HH:mm:ss}] [{statusLabel}] {r.Message}");
                     if (r.Status == FixStatus.Success)
