@@ -35,7 +35,9 @@ public class PowerShellRunner
             await ps.InvokeAsync<PSObject, PSObject>(null, output);
             hadErrors = ps.HadErrors;
         }
-        catch (PipelineStoppedException) when (ct.IsCancellationRequested)
+        // A stop that lands before the pipeline starts makes the invoke throw "a command is
+        // currently stopping" instead of PipelineStoppedException; either way it is the cancel.
+        catch (Exception) when (ct.IsCancellationRequested)
         {
             throw new OperationCanceledException(ct);
         }

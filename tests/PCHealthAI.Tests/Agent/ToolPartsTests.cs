@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using PCHealthAI.Agent.PowerShell;
 using PCHealthAI.Agent.Tools;
 using PCHealthAI.Classifier;
@@ -167,5 +168,18 @@ public class FixArgsConverterTests
 
         using var nested = JsonDocument.Parse("""{"list":[1,2]}""");
         Assert.Throws<ArgumentException>(() => FixArgsConverter.ToStringArgs(nested.RootElement));
+    }
+}
+
+public class PowerShellRunnerTests
+{
+    [Fact]
+    public async Task A_stop_that_lands_before_the_command_starts_is_a_cancel()
+    {
+        await using var sp = PCHealthAI.Tests.Core.Composition.Build();
+        using var cts = new CancellationTokenSource();
+        cts.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            sp.GetRequiredService<PowerShellRunner>().RunAsync("Get-Date", _ => default, cts.Token));
     }
 }

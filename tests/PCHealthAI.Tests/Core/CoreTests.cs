@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using PCHealthAI.Agent.Connection;
 using PCHealthAI.Core.DependencyInjection;
@@ -155,42 +156,121 @@ public class ShellAndPagesTests
     }
 }
 
-[Collection("Hub")]
-public class CheckupViewModelTests
+/// <summary>
+/// Stands in for the app's UI thread: what the view model posts waits until the test pumps it, so
+/// work done on the hub's thread runs before the posted changes, as it does in the app.
+/// </summary>
+internal sealed class UiQueue : SynchronizationContext
 {
+    private readonly ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _posted = new();
+    public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+    public void Pump() { while (_posted.TryDequeue(out var p)) p.Callback(p.State); }
+}
+
+[Collection("Hub")]
+public class CheckupViewModelTests : IAsyncLifetime
+{
+    private readonly UiQueue _ui = new();
+    private StandIn _hub = null!;
+    private ServiceProvider _sp = null!;
+    private CheckupViewModel _vm = null!;
+
+    public async Task InitializeAsync()
+    {
+        _hub = await StandIn.StartAsync();
+        _sp = Composition.Build(s => s.AddSingleton(new DeviceIdentityStore(_hub.IdentityDir)));
+        // Built on the UI thread, as the app builds it.
+        SynchronizationContext.SetSynchronizationContext(_ui);
+        try { _vm = _sp.GetRequiredService<CheckupViewModel>(); }
+        finally { SynchronizationContext.SetSynchronizationContext(null); }
+        var manifest = await _sp.GetRequiredService<DeviceManifestProvider>().BuildAsync();
+        await _sp.GetRequiredService<IAgentConnection>().StartAsync(manifest, CancellationToken.None);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _sp.DisposeAsync();
+        await _hub.DisposeAsync();
+    }
+
+    private Task Until(Func<bool> condition, int seconds = 10) =>
+        StandIn.Until(() => { _ui.Pump(); return condition(); }, seconds);
+
+    /// <summary>
+    /// Decides each card on this PC as it appears (commands allowed, the fix denied, the question
+    /// answered "No") until a summary past the <paramref name="earlier"/> ones shows.
+    /// </summary>
+    private async Task<SummaryCardItem> DecideUntilSummaryAsync(int earlier = 0)
+    {
+        await Until(() =>
+        {
+            foreach (var card in _vm.Transcript.OfType<PermissionCardItem>().Where(c => !c.Answered).ToList())
+                _vm.DecideCommand.ExecuteAsync(new PermissionChoiceArgs(card.Request.RequestId,
+                    card.Request.Kind == PermissionKind.Fix ? PermissionChoice.Deny : PermissionChoice.AllowOnce, null)).Wait();
+            foreach (var q in _vm.Transcript.OfType<QuestionCardItem>().Where(q => !q.Answered).ToList())
+                _vm.AnswerCommand.ExecuteAsync(new QuestionAnswerArgs(q.SessionId, q.QuestionId, "No")).Wait();
+            return _vm.Transcript.OfType<SummaryCardItem>().Count() > earlier;
+        }, 60);
+        return _vm.Transcript.OfType<SummaryCardItem>().Last();
+    }
+
+    private async Task RunLocalCheckupToItsEndAsync()
+    {
+        await _vm.StartOrSendCommand.ExecuteAsync(null);
+        await DecideUntilSummaryAsync();
+        await _vm.EndCheckupCommand.ExecuteAsync(null);
+        await Until(() => !_vm.HasSession);
+    }
+
     [Fact]
     public async Task A_checkup_fills_the_transcript_runs_allowed_tools_and_keeps_the_summary_for_offline()
     {
-        var hub = await StandIn.StartAsync();
-        await using var sp = Composition.Build(s => s.AddSingleton(new DeviceIdentityStore(hub.IdentityDir)));
-        var vm = sp.GetRequiredService<CheckupViewModel>();
-        var connection = sp.GetRequiredService<IAgentConnection>();
-        var manifest = await sp.GetRequiredService<DeviceManifestProvider>().BuildAsync();
-        await connection.StartAsync(manifest, CancellationToken.None);
-        File.Delete(vm.LastCheckupPath);
+        File.Delete(_vm.LastCheckupPath);
+        _vm.ComposerText = "My PC is slow";
+        await _vm.StartOrSendCommand.ExecuteAsync(null);
+        var summary = (await DecideUntilSummaryAsync()).Payload!;
 
-        vm.ComposerText = "My PC is slow";
-        await vm.StartOrSendCommand.ExecuteAsync(null);
-        // Decide each card on this PC as it appears: allow commands, deny the fix, answer the question.
-        await StandIn.Until(() =>
-        {
-            foreach (var card in vm.Transcript.OfType<PermissionCardItem>().Where(c => !c.Answered).ToList())
-                vm.DecideCommand.ExecuteAsync(new PermissionChoiceArgs(card.Request.RequestId,
-                    card.Request.Kind == PermissionKind.Fix ? PermissionChoice.Deny : PermissionChoice.AllowOnce, null)).Wait();
-            foreach (var q in vm.Transcript.OfType<QuestionCardItem>().Where(q => !q.Answered).ToList())
-                vm.AnswerCommand.ExecuteAsync(new QuestionAnswerArgs(q.SessionId, q.QuestionId, "No")).Wait();
-            return vm.Transcript.OfType<SummaryCardItem>().Any();
-        }, 60);
-
-        var tools = vm.Transcript.OfType<ToolCardItem>().ToList();
+        var tools = _vm.Transcript.OfType<ToolCardItem>().ToList();
         Assert.Contains(tools, t => t.Chip == ToolChip.ChangedRan);
         Assert.Contains(tools, t => t.Chip == ToolChip.Denied);
-        var summary = vm.Transcript.OfType<SummaryCardItem>().Single().Payload!;
         Assert.Contains(summary.NeedsYourCall, c => c.Detail.Contains("denied"));
-        Assert.True(File.Exists(vm.LastCheckupPath));
+        Assert.True(File.Exists(_vm.LastCheckupPath));
 
-        vm.LastSummaryText = null;
-        await hub.DisposeAsync();
-        await StandIn.Until(() => vm.LastSummaryText == summary.Summary);
+        _vm.LastSummaryText = null;
+        await _hub.App.StopAsync();
+        await Until(() => _vm.LastSummaryText == summary.Summary);
+    }
+
+    [Fact]
+    public async Task An_admins_checkup_after_a_finished_local_one_reaches_the_transcript_with_its_own_changes()
+    {
+        await RunLocalCheckupToItsEndAsync();
+        using var http = new HttpClient();
+        var deviceId = _hub.State.Devices.Keys.Single();
+        (await http.PostAsync($"{_hub.Url}/api/devices/{deviceId}/checkups?admin=Dave", null)).EnsureSuccessStatusCode();
+        await Until(() => _vm.Transcript.OfType<ConsentCardItem>().Any());
+        await _vm.ConsentCommand.ExecuteAsync(true);
+
+        var summary = await DecideUntilSummaryAsync(earlier: 1);
+        Assert.Equal("Dave", _vm.Header.AdminName);
+        Assert.True(_vm.HasSession);
+        Assert.Equal(1, summary.Changes);
+    }
+
+    [Fact]
+    public async Task A_second_checkup_counts_only_its_own_changes()
+    {
+        await RunLocalCheckupToItsEndAsync();
+        await _vm.StartOrSendCommand.ExecuteAsync(null);
+        Assert.Equal(1, (await DecideUntilSummaryAsync()).Changes);
+    }
+
+    [Fact]
+    public async Task A_typed_message_is_marked_delivered()
+    {
+        await _vm.StartOrSendCommand.ExecuteAsync(null);
+        _vm.ComposerText = "It gets slow after an hour";
+        await _vm.StartOrSendCommand.ExecuteAsync(null);
+        await Until(() => _vm.Transcript.OfType<UserMessageItem>().Any(m => m.Text == "It gets slow after an hour" && m.Delivered));
     }
 }

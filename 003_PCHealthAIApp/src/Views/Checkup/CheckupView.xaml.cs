@@ -21,6 +21,8 @@ public partial class CheckupView : UserControl
         // The transcript may change off the UI thread, so binding updates are guarded by this
         // lock.
         BindingOperations.EnableCollectionSynchronization(vm.Transcript, TranscriptLock);
+        // The reducer also removes from "Still to check" on the hub's thread.
+        BindingOperations.EnableCollectionSynchronization(vm.Rail.StillToCheck, TranscriptLock);
         vm.Transcript.CollectionChanged += Transcript_CollectionChanged;
         Loaded += CheckupView_Loaded;
 

@@ -35,10 +35,14 @@ public partial class CheckupViewModel
             case "UserMessageDelivered":
             {
                 var messageId = Str(payload, "messageId") ?? "";
-                // Matches the most recent message with that id; an unknown id is ignored.
-                var item = Transcript.OfType<UserMessageItem>().LastOrDefault(m => m.MessageId == messageId);
-                if (item != null)
-                    Post(() => item.Delivered = true);
+                // Looked up inside the Post, after the posted add of its UserMessage has run.
+                Post(() =>
+                {
+                    // Matches the most recent message with that id; an unknown id is ignored.
+                    var item = Transcript.OfType<UserMessageItem>().LastOrDefault(m => m.MessageId == messageId);
+                    if (item != null)
+                        item.Delivered = true;
+                });
                 break;
             }
             case "Narration":

@@ -175,6 +175,7 @@ public partial class CheckupViewModel : ObservableObject, IHealthScoreSource
             // Reset before backfill; otherwise a sequence number left from the previous session
             // would filter out the new session's early events.
             LastSeenSeq = 0;
+            _changesCount = _undoableCount = 0;
             HasSession = true;
             IsIdle = false;
             // Clearing is posted before the backfill adds are posted, so on the same context the
@@ -278,6 +279,17 @@ public partial class CheckupViewModel : ObservableObject, IHealthScoreSource
         var card = _consentCards.LastOrDefault(c => !c.Answered);
         if (card != null)
             Post(() => card.Answered = true);
+
+        // An accepted card's session is taken on as a new checkup is, so its events are not
+        // dropped against the previous session's sequence numbers.
+        if (accepted && card != null)
+        {
+            SessionId = card.SessionId;
+            LastSeenSeq = 0;
+            _changesCount = _undoableCount = 0;
+            HasSession = true;
+            IsIdle = false;
+        }
 
         // With no unanswered consent card, it falls back to the current session; with neither,
         // nothing is sent.
