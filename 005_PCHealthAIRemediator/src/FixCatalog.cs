@@ -88,6 +88,12 @@ public static class FixCatalog
                 "Read-only chkdsk pass, then returns the volume's NTFS dirty-bit state",
                 RiskLevel.Info, ScanCategory.Repair,
                 "SAFE by construction — chkdsk runs without /F and writes nothing to the volume."),
+
+            [ActionId.RegistryTweaks] = new(
+                "Apply the nine gaming registry tweaks: Game Bar, Game DVR, fullscreen optimizations, "
+                + "GPU scheduling, Nagle, network throttling, Cortana, telemetry and Superfetch",
+                RiskLevel.Medium, ScanCategory.Registry,
+                "Not backed up as one fix; apply the tweaks one at a time on the Registry Tweaks page to undo each."),
         };
 
     /// <summary>

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 using System.Threading;
 using System.Windows;
+using System.Windows.Data;
 using System.Windows.Threading;
 using Hardcodet.Wpf.TaskbarNotification;
 using PCHealthAI.App;
@@ -38,6 +39,11 @@ public partial class MainWindow : Window
     /// Per-user Run key; writing under the current user needs no elevation.
     /// </summary>
     private const string StartupRegistryKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+    /// <summary>
+    /// The update service fills the changelog on its timer's thread, so the banner's list is
+    /// guarded by this lock.
+    /// </summary>
+    private static readonly object _changelogLock = new();
 
     public MainWindow()
     {
@@ -243,6 +249,7 @@ public partial class MainWindow : Window
             vm.AlwaysOnTopChanged += ApplyAlwaysOnTop;
             vm.StartWithWindowsChanged += ApplyStartWithWindows;
             vm.AutoCleanRamChanged += ApplyAutoCleanRam;
+            BindingOperations.EnableCollectionSynchronization(vm.Changelog, _changelogLock);
             await vm.InitializeAsync();
             // Apply initial settings from saved preferences
             ApplyAlwaysOnTop(vm.AlwaysOnTop);

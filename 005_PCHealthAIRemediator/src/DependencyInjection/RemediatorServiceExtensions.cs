@@ -73,5 +73,6 @@ public static class RemediatorServiceExtensions
         yield return new RecycleBinCleaner();
         yield return new WindowsUpdateCleaner();
         yield return new DiskCleanAllModule();
+        yield return new RegistryTweakAllModule();
     }
 }

@@ -6,6 +6,7 @@ using PCHealthAI.Core.Services;
 using PCHealthAI.Core.ViewModels;
 using PCHealthAI.Core.ViewModels.Checkup;
 using PCHealthAI.Domain.Agent;
+using PCHealthAI.Domain.Enums;
 using PCHealthAI.Domain.Models;
 using PCHealthAI.Infrastructure.Backup;
 using PCHealthAI.Infrastructure.DependencyInjection;
@@ -65,11 +66,28 @@ public class ShellAndPagesTests
         Assert.InRange(dashboard.HealthScore, 0, 100);
         Assert.NotEmpty(dashboard.Findings);
 
-        var finding = dashboard.Findings.First(f => f.ActionId != null);
-        finding.IsSelected = true;
+        // This machine has no gaming tweaks applied, so that finding is its one fixable finding.
+        dashboard.SelectAllFindingsCommand.Execute(null);
+        Assert.Equal(ActionId.RegistryTweaks, Assert.Single(dashboard.Findings, f => f.IsSelected).ActionId);
         await dashboard.FixAllCommand.ExecuteAsync(null);
         Assert.Contains(dashboard.FixLog, l => l.Contains("Completed: "));
-        Assert.Equal(finding.ActionId, Assert.Single(await history.GetLogsAsync()).ActionId);
+        // Its module runs the nine tweaks; here each registry write fails through its own error path.
+        var entry = Assert.Single(await history.GetLogsAsync());
+        Assert.Equal(ActionId.RegistryTweaks, entry.ActionId);
+        Assert.Equal(FixStatus.Failed, entry.Status);
+        Assert.Contains("DisableSuperfetch: ", entry.Error);
+    }
+
+    [Fact]
+    public async Task Gaming_profiles_saved_in_the_settings_appear_on_the_page()
+    {
+        await using (var before = Composition.Build())
+            await before.GetRequiredService<ISettingsService>().UpdateAsync(s => s.GamingProfiles = [new() { Name = "Shooter" }, new() { Name = "Racing" }]);
+        await using var sp = Composition.Build();
+        var settings = sp.GetRequiredService<ISettingsService>();
+        await settings.LoadAsync();
+        Assert.Equal(["Shooter", "Racing"], sp.GetRequiredService<GamingProfilesViewModel>().Profiles.Select(p => p.Name));
+        await settings.UpdateAsync(s => s.GamingProfiles = []);
     }
 
     private sealed class RestoringBackups : IBackupService

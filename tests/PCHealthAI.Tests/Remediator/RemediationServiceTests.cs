@@ -71,7 +71,7 @@ public class RemediationServiceTests
     {
         var modules = RemediatorServiceExtensions.DefaultModules().ToList();
         var service = new RemediationService(modules);
-        Assert.Equal(36, modules.Count);
+        Assert.Equal(37, modules.Count);
         Assert.Equal(modules.Count, modules.Select(m => m.Descriptor.Name).Distinct().Count());
         Assert.Equal(modules.Count, modules.Select(m => m.ActionId).Distinct().Count());
         foreach (var m in modules)
