@@ -255,7 +255,8 @@ public class CheckupViewModelTests : IAsyncLifetime
         Assert.True(File.Exists(_vm.LastCheckupPath));
 
         _vm.LastSummaryText = null;
-        await _hub.App.StopAsync();
+        // A short stop: the offline path is what is tested, not a graceful shutdown.
+        await _hub.App.StopAsync(new CancellationTokenSource(TimeSpan.FromSeconds(1)).Token);
         await Until(() => _vm.LastSummaryText == summary.Summary);
     }
 
