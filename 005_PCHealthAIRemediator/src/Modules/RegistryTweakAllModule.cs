@@ -35,20 +35,14 @@ public class RegistryTweakAllModule : IFixModule
         int applied = 0;
         var errors = new List<string>();
 
+        // Each tweak catches its own failures and reports them in Error.
         foreach (var tweak in _tweaks)
         {
-            try
-            {
-                var r = await tweak.ExecuteAsync(parameters);
-                if (r.Status == FixStatus.Success)
-                    applied++;
-                else
-                    errors.Add($"{tweak.ActionId}: {r.Error ?? r.Message}");
-            }
-            catch (Exception ex)
-            {
-                errors.Add($"{tweak.ActionId}: {ex.Message}");
-            }
+            var r = await tweak.ExecuteAsync(parameters);
+            if (r.Status == FixStatus.Success)
+                applied++;
+            else
+                errors.Add($"{tweak.ActionId}: {r.Error}");
         }
 
         // One tweak that applies is enough for Success; the others' reasons are still listed.
