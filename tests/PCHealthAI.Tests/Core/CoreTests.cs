@@ -264,16 +264,24 @@ public class CheckupViewModelTests : IAsyncLifetime
     public async Task An_admins_checkup_after_a_finished_local_one_reaches_the_transcript_with_its_own_changes()
     {
         await RunLocalCheckupToItsEndAsync();
+        var localFindings = _vm.Rail.Findings.Count;
         using var http = new HttpClient();
         var deviceId = _hub.State.Devices.Keys.Single();
         (await http.PostAsync($"{_hub.Url}/api/devices/{deviceId}/checkups?admin=Dave", null)).EnsureSuccessStatusCode();
         await Until(() => _vm.Transcript.OfType<ConsentCardItem>().Any());
-        await _vm.ConsentCommand.ExecuteAsync(true);
+        var consentedAt = DateTimeOffset.UtcNow;
+        var consent = _vm.ConsentCommand.ExecuteAsync(true);
+        // The UI thread runs what the click posted as soon as the click yields.
+        _ui.Pump();
+        await consent;
 
         var summary = await DecideUntilSummaryAsync(earlier: 1);
         Assert.Equal("Dave", _vm.Header.AdminName);
         Assert.True(_vm.HasSession);
         Assert.Equal(1, summary.Changes);
+        Assert.Equal(_vm.Transcript.SkipWhile(i => i is not ConsentCardItem).OfType<ToolCardItem>().Count(), summary.Steps);
+        Assert.True(summary.Elapsed <= DateTimeOffset.UtcNow - consentedAt);
+        Assert.Equal(localFindings, _vm.Rail.Findings.Count);
     }
 
     [Fact]
