@@ -270,10 +270,7 @@ public class CheckupViewModelTests : IAsyncLifetime
         (await http.PostAsync($"{_hub.Url}/api/devices/{deviceId}/checkups?admin=Dave", null)).EnsureSuccessStatusCode();
         await Until(() => _vm.Transcript.OfType<ConsentCardItem>().Any());
         var consentedAt = DateTimeOffset.UtcNow;
-        var consent = _vm.ConsentCommand.ExecuteAsync(true);
-        // The UI thread runs what the click posted as soon as the click yields.
-        _ui.Pump();
-        await consent;
+        await _vm.ConsentCommand.ExecuteAsync(true);
 
         var summary = await DecideUntilSummaryAsync(earlier: 1);
         Assert.Equal("Dave", _vm.Header.AdminName);

@@ -282,8 +282,8 @@ public partial class CheckupViewModel : ObservableObject, IHealthScoreSource
 
         // An accepted card's session is taken on as a new checkup is, so its events are not
         // dropped against the previous session's sequence numbers, and its rail and header start
-        // afresh. The reset is posted before the consent is sent, so the hub's AdminJoined, which
-        // follows the consent, still sets "Joined by".
+        // afresh. The reset runs here, on the UI thread, before the consent is sent, so nothing the
+        // hub sends after it (ToolStarted's step, AdminJoined's "Joined by") can come before it.
         if (accepted && card != null)
         {
             SessionId = card.SessionId;
@@ -291,11 +291,8 @@ public partial class CheckupViewModel : ObservableObject, IHealthScoreSource
             _changesCount = _undoableCount = 0;
             HasSession = true;
             IsIdle = false;
-            Post(() =>
-            {
-                Rail.Reset();
-                Header.Reset(_timeProvider.GetUtcNow());
-            });
+            Rail.Reset();
+            Header.Reset(_timeProvider.GetUtcNow());
         }
 
         // With no unanswered consent card, it falls back to the current session; with neither,
