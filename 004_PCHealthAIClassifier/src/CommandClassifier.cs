@@ -128,8 +128,9 @@ public sealed class CommandClassifier
                     triggers.Add(new Trigger(TriggerCode.StateChange, $"function {fn.Name}"));
                     break;
                 }
-                // Only assignments that reach session state, preference variables or property
-                // setters are flagged. Assignments to plain local variables pass.
+                // Only assignments that reach session state, preference variables, provider items
+                // such as files, or property setters are flagged. Assignments to plain local
+                // variables pass.
                 case AssignmentStatementAst asg:
                 {
                     ClassifyAssignment(asg, triggers);
@@ -567,9 +568,14 @@ public sealed class CommandClassifier
     private void CheckReadPaths(CommandAst cmd, string cmdlet, IReadOnlyDictionary<string, string> env,
         List<Trigger> triggers)
     {
+        // Select-String's -Pattern value is the text to search for, not a path.
+        var pattern = ContentByValueReaders.Contains(cmdlet) ? NamedPattern(cmd) : null;
         foreach (var el in ArgumentExpressions(cmd))
         {
-            CheckPathCandidate(el, env, triggers);
+            if (!ReferenceEquals(el, pattern))
+            {
+                CheckPathCandidate(el, env, triggers);
+            }
         }
 
         if (cmd.Parent is not PipelineAst pipe)
@@ -585,6 +591,26 @@ public sealed class CommandClassifier
         }
 
         CheckPipelineInput(pipe, idx, cmdlet, env, triggers);
+    }
+
+    /// <summary>
+    /// The value given to -Pattern by name, or null. "-Pat" is not enough, because it also
+    /// abbreviates -Path.
+    /// </summary>
+    private static Ast? NamedPattern(CommandAst cmd)
+    {
+        var elements = cmd.CommandElements;
+        for (var i = 1; i < elements.Count; i++)
+        {
+            if (elements[i] is CommandParameterAst { ParameterName.Length: >= 4 } p &&
+                IsPrefixOf(p.ParameterName, "Pattern"))
+            {
+                return p.Argument ??
+                    (i + 1 < elements.Count && elements[i + 1] is ExpressionAst next ? next : null);
+            }
+        }
+
+        return null;
     }
 
     private void CheckPipelineInput(PipelineAst pipe, int idx, string cmdlet,
@@ -897,6 +923,11 @@ public sealed class CommandClassifier
                 StateDrives.Contains(v.VariablePath.DriveName ?? string.Empty) ||
                 IsPreferenceVariable(v.VariablePath.UserPath):
                 triggers.Add(new Trigger(TriggerCode.StateChange, $"${v.VariablePath.UserPath}[...]"));
+                break;
+            // Any other drive-qualified variable, as in ${C:\notes.txt}, is a provider item: assigning
+            // to it writes that file.
+            case VariableExpressionAst v when v.VariablePath.IsDriveQualified:
+                triggers.Add(new Trigger(TriggerCode.WritesFile, $"${{{v.VariablePath.UserPath}}}"));
                 break;
             case MemberExpressionAst member:
                 // Property setters run arbitrary .NET.

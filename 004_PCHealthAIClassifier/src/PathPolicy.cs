@@ -59,6 +59,11 @@ public sealed class PathPolicy
             return PathVerdict.Unc;
         }
 
+        // Windows opens "name::$DATA", "name." and "name " as "name", so the globs see that name.
+        if (normalized.EndsWith("::$DATA", StringComparison.OrdinalIgnoreCase))
+            normalized = normalized[..^7];
+        normalized = TrailingDotsOrSpaces.Replace(normalized, string.Empty);
+
         string[] segments = normalized.Split('\\', StringSplitOptions.RemoveEmptyEntries);
         foreach ((string glob, Regex regex) in _deny)
         {
@@ -150,6 +155,9 @@ public sealed class PathPolicy
         string escaped = Regex.Escape(glob).Replace(@"\*", ".*").Replace(@"\?", ".");
         return new Regex("^" + escaped + "$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     }
+
+    // Dots and spaces that end a segment, leaving "." and ".." segments whole.
+    private static readonly Regex TrailingDotsOrSpaces = new(@"(?<=[^\\.])[. ]+(?=\\|$)", RegexOptions.Compiled);
 
     // 8.3 short names are another spelling of a path segment, so any of them is denied.
     private static readonly Regex ShortNameSegment = new(

@@ -31,6 +31,7 @@ public class CommandClassifierTests
     [InlineData("Get-Process -Confirm:$false", TriggerCode.ModeHazard)]
     [InlineData("Get-Process | Out-File C:\\p.txt", TriggerCode.WritesFile)]
     [InlineData("Get-Process > C:\\p.txt", TriggerCode.WritesFile)]
+    [InlineData("${C:\\notes.txt} = 'x'", TriggerCode.WritesFile)]
     [InlineData("Get-Process @args", TriggerCode.EncodedCommand)]
     [InlineData("(Get-Process)[0].Kill()", TriggerCode.InvokesProgram)]
     [InlineData("[System.Net.WebClient]::new()", TriggerCode.DotNet)]
@@ -74,6 +75,9 @@ public class PathPolicyTests
     [Theory]
     [InlineData(@"C:\Users\me\.ssh\id_rsa", PathVerdict.Denied)]
     [InlineData(@"C:\Users\me\AppData\Local\Google\Chrome\User Data\Default\Login Data", PathVerdict.Denied)]
+    // Windows opens these spellings as the file without the trailing dot or the default stream.
+    [InlineData(@"C:\Users\me\AppData\Local\Google\Chrome\User Data\Local State.", PathVerdict.Denied)]
+    [InlineData(@"C:\Users\me\.npmrc::$DATA", PathVerdict.Denied)]
     [InlineData(@"C:\PROGRA~1\app\log.txt", PathVerdict.Denied)]
     [InlineData(@"\\server\share\log.txt", PathVerdict.Unc)]
     [InlineData(@"//server/share/log.txt", PathVerdict.Unc)]
