@@ -125,11 +125,13 @@ public static class CoreServiceExtensions
     {
         var handler = new HttpClientHandler();
         var opts = sp.GetRequiredService<ISettingsService>().Current;
+        // Only a server on this machine, such as a development hub, may present a certificate
+        // whose chain does not verify; any other host still needs a trusted one.
         if (opts.TrustSelfSignedCerts)
             handler.ServerCertificateCustomValidationCallback =
                 (message, cert, chain, errors) =>
                     errors == SslPolicyErrors.None ||
-                    errors == SslPolicyErrors.RemoteCertificateChainErrors;
+                    (errors == SslPolicyErrors.RemoteCertificateChainErrors && message.RequestUri is { IsLoopback: true });
         return handler;
     }
 }

@@ -54,15 +54,21 @@ public class HeartbeatService : IHeartbeatService
     /// </summary>
     public void AddRecentFix(string fixName)
     {
-        _recentFixes.Add(fixName);
-        if (_recentFixes.Count > 20)
-            _recentFixes.RemoveAt(0);
+        // The timer thread copies the list for each heartbeat, so changes and the copy share a lock.
+        lock (_recentFixes)
+        {
+            _recentFixes.Add(fixName);
+            if (_recentFixes.Count > 20)
+                _recentFixes.RemoveAt(0);
+        }
     }
 
     private async Task SendHeartbeatAsync()
     {
         try
         {
+            List<string> recentFixes;
+            lock (_recentFixes) recentFixes = new List<string>(_recentFixes);
             var heartbeat = new ClientInfo
             {
                 Hostname = Environment.MachineName,
@@ -73,7 +79,7 @@ public class HeartbeatService : IHeartbeatService
                 RamUsage = _ramUsage,
                 DiskUsage = _diskUsage,
                 LastScanTime = _lastScanTime,
-                RecentFixes = new List<string>(_recentFixes),
+                RecentFixes = recentFixes,
                 IpAddress = GetLocalIp(),
                 OsVersion = Environment.OSVersion.VersionString
             };

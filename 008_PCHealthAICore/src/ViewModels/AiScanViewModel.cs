@@ -102,6 +102,8 @@ public partial class AiScanViewModel : ViewModelBase
         finally
         {
             IsFixing = false;
+            // A fixed or failed finding is no longer Pending, so it leaves SelectedFixCount.
+            UpdateSelectedCount();
         }
     }
 

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using PCHealthAI.Core.Services;
 using PCHealthAI.Domain.Models;
 using PCHealthAI.Domain.Enums;
 using PCHealthAI.Remediator;
@@ -14,7 +15,7 @@ public class DriveItem : ObservableObject
     public string Label { get; set; } = "";
     public string FreeSpace { get; set; } = "";
     /// <summary>
-    /// IsSsd is never set in LoadDrives, so it stays false and is sent as "false".
+    /// Taken from the last scan's drive of the same letter; false when no scan has run.
     /// </summary>
     public bool IsSsd { get; set; }
     public double UsagePercent { get; set; }
@@ -23,6 +24,7 @@ public class DriveItem : ObservableObject
 public partial class DefragViewModel : ViewModelBase
 {
     private readonly IRemediationService _remediationService;
+    private readonly IScanDataService _scanDataService;
 
     [ObservableProperty]
     private ObservableCollection<DriveItem> _drives = new();
@@ -32,9 +34,10 @@ public partial class DefragViewModel : ViewModelBase
 
     public ObservableCollection<string> Log { get; } = new();
 
-    public DefragViewModel(IRemediationService remediationService)
+    public DefragViewModel(IRemediationService remediationService, IScanDataService scanDataService)
     {
         _remediationService = remediationService;
+        _scanDataService = scanDataService;
         LoadDrives();
     }
 
@@ -50,6 +53,7 @@ public partial class DefragViewModel : ViewModelBase
             Drives.Add(new DriveItem
             {
                 Letter = d.Name.Substring(0, 2),
+                IsSsd = _scanDataService.LastProfile?.Disk.Drives.FirstOrDefault(x => x.Letter == d.Name.Substring(0, 2))?.IsSsd ?? false,
                 Label = string.IsNullOrEmpty(d.VolumeLabel) ? "Local Disk" : d.VolumeLabel,
                 FreeSpace = $"{d.AvailableFreeSpace / (1024.0 * 1024 * 1024):F1} GB free",
                 UsagePercent = 100.0 * (d.TotalSize - d.AvailableFreeSpace) / d.TotalSize
@@ -80,18 +84,26 @@ public partial class DefragViewModel : ViewModelBase
             }
         };
 
-        // Task.Run starts ApplyAsync on the thread pool so its synchronous part cannot block the
-        // UI thread. The await returns to the caller's context, so Log is updated there.
-        var results = await Task.Run(() => _remediationService.ApplyAsync(new List<Recommendation> { rec }));
-        
-        foreach (var res in results)
+        try
         {
-            var icon = res.Status == FixStatus.Success ? "OK" : res.Status.ToString();
-            Log.Add($"[{DateTime.Now:HH:mm:ss}] [{icon}] {res.Message}");
-        }
+            // Task.Run starts ApplyAsync on the thread pool so its synchronous part cannot block the
+            // UI thread. The await returns to the caller's context, so Log is updated there.
+            var results = await Task.Run(() => _remediationService.ApplyAsync(new List<Recommendation> { rec }));
 
-        // If ApplyAsync throws, this line is skipped and IsRunning stays true, which blocks every
-        // later request.
-        IsRunning = false;
+            foreach (var res in results)
+            {
+                var icon = res.Status == FixStatus.Success ? "OK" : res.Status.ToString();
+                Log.Add($"[{DateTime.Now:HH:mm:ss}] [{icon}] {res.Message}");
+            }
+        }
+        catch (Exception ex)
+        {
+            Log.Add($"[{DateTime.Now:HH:mm:ss}] [ERROR] {ex.Message}");
+        }
+        finally
+        {
+            // Cleared even when ApplyAsync throws, so later requests are not blocked.
+            IsRunning = false;
+        }
     }
 }

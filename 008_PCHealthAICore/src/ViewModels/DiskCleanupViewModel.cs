@@ -237,6 +237,8 @@ public partial class DiskCleanupViewModel : ViewModelBase
             if (CleanBrowserCache) beforeTotal += BrowserCacheSizeMb;
             if (CleanRecycleBin) beforeTotal += RecycleBinSizeMb;
             if (CleanWindowsUpdate) beforeTotal += WindowsUpdateCacheSizeMb;
+            // Unselected categories keep their sizes; they are taken out of the total after cleanup.
+            long unselectedMb = TotalCleanableMb - beforeTotal;
 
             // The handler is attached only for the duration of ApplyAsync. The inner finally
             // detaches it even when ApplyAsync throws, so repeated runs never stack handlers.
@@ -263,7 +265,7 @@ public partial class DiskCleanupViewModel : ViewModelBase
                 // This difference only reflects categories that were reset to zero just above. A
                 // failed category keeps its size and adds nothing, so with temp 300 and cache 200
                 // selected and only temp succeeding, 500 - 200 = 300.
-                TotalCleanedMb = beforeTotal - TotalCleanableMb;
+                TotalCleanedMb = beforeTotal - (TotalCleanableMb - unselectedMb);
                 // If the computed amount comes out negative, the amount is reported as the full
                 // pre-cleanup size of the selected categories.
                 if (TotalCleanedMb < 0) TotalCleanedMb = beforeTotal; // fallback

@@ -60,7 +60,8 @@ namespace PCHealthAI.Core.ViewModels
         private async Task CheckFirewallAsync()
         {
             IsChecking = true;
-            Log.Clear();
+            // The re-check after enabling keeps the enable lines above its own.
+            if (!IsEnabling) Log.Clear();
             Log.Add($"[{DateTime.Now:HH:mm:ss}] Checking Windows Firewall status...");
 
             try

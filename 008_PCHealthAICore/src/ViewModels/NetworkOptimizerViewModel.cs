@@ -12,6 +12,11 @@ public partial class NetworkOptimizerViewModel : ViewModelBase
 {
     private readonly IRemediationService _remediationService;
     private readonly INotificationService _notificationService;
+    /// <summary>
+    /// Captured at construction, so the view model must be created on the UI thread for progress
+    /// messages to be marshalled back to it.
+    /// </summary>
+    private readonly SynchronizationContext? _syncContext = SynchronizationContext.Current;
 
     [ObservableProperty] private bool _isRunning;
 
@@ -27,9 +32,15 @@ public partial class NetworkOptimizerViewModel : ViewModelBase
         _notificationService = notificationService;
 
         // Every progress message from the remediation service is added to this log with a local
-        // HH:mm:ss stamp, such as "[14:05:09] message".
+        // HH:mm:ss stamp, such as "[14:05:09] message". The service raises it from the Task.Run
+        // worker, so the line is posted to the captured context.
         _remediationService.ProgressChanged += msg =>
-            Log.Add($"[{DateTime.Now:HH:mm:ss}] {msg}");
+        {
+            if (_syncContext != null)
+                _syncContext.Post(_ => Log.Add($"[{DateTime.Now:HH:mm:ss}] {msg}"), null);
+            else
+                Log.Add($"[{DateTime.Now:HH:mm:ss}] {msg}");
+        };
     }
 
     [RelayCommand]

@@ -38,15 +38,24 @@ public partial class PowerPlanViewModel : ViewModelBase
             Parameters = new Dictionary<string, string> { ["plan"] = planName }
         };
 
-        var results = await Task.Run(() => _remediationService.ApplyAsync(new List<Recommendation> { rec }));
-
-        foreach (var r in results)
+        try
         {
-            // The raw enum name is logged here, with no "OK" mapping as on the network screen.
-            Log.Add($"[{DateTime.Now:HH:mm:ss}] [{r.Status}] {r.Message}");
-        }
+            var results = await Task.Run(() => _remediationService.ApplyAsync(new List<Recommendation> { rec }));
 
-        IsApplying = false;
+            foreach (var r in results)
+            {
+                // The raw enum name is logged here, with no "OK" mapping as on the network screen.
+                Log.Add($"[{DateTime.Now:HH:mm:ss}] [{r.Status}] {r.Message}");
+            }
+        }
+        catch (Exception ex)
+        {
+            Log.Add($"[{DateTime.Now:HH:mm:ss}] [ERROR] {ex.Message}");
+        }
+        finally
+        {
+            IsApplying = false;
+        }
     }
 
     [RelayCommand]

@@ -91,6 +91,7 @@ namespace PCHealthAI.Core.ViewModels
                 StaleMuiCacheCount = results.Count(i => i.IssueType == RegistryIssueType.StaleMuiCache);
                 ObsoleteAppPathCount = results.Count(i => i.IssueType == RegistryIssueType.ObsoleteAppPath);
                 TotalIssueCount = results.Count;
+                UpdateSelectedCount();
 
                 HasScanned = true;
                 Log.Add($"[{DateTime.Now:HH:mm:ss}] Found {results.Count} registry issue(s).");
@@ -181,7 +182,7 @@ namespace PCHealthAI.Core.ViewModels
                 Log.Add($"[{DateTime.Now:HH:mm:ss}] Done: {fixedCount}/{fixResults.Count} issues fixed.");
                 _notificationService.Show(
                     $"Registry cleanup complete: {fixedCount}/{fixResults.Count} issues fixed.",
-                    NotificationType.Success);
+                    fixedCount == fixResults.Count ? NotificationType.Success : NotificationType.Warning);
             }
             catch (Exception ex)
             {
@@ -195,8 +196,8 @@ namespace PCHealthAI.Core.ViewModels
         }
 
         /// <summary>
-        /// Public so the view can refresh the count after a single item is toggled. Only SelectAll
-        /// and the fix path call it here.
+        /// Public so the view can refresh the count after a single item is toggled. Only SelectAll,
+        /// the scan and the fix path call it here.
         /// </summary>
         public void UpdateSelectedCount()
         {

@@ -172,9 +172,8 @@ public partial class ServicesManagerViewModel : ViewModelBase
             {
                 var result = new List<ServiceItem>();
 
-                // Any exception during enumeration ends the loop but is swallowed, so the list
-                // returned holds only the services added before the failure. It can be empty, and
-                // the load then reports zero services instead of an error.
+                // A failure to enumerate at all is swallowed, so the list returned is empty and the
+                // load then reports zero services instead of an error.
                 try
                 {
                     var allServices = ServiceController.GetServices();
@@ -183,16 +182,25 @@ public partial class ServicesManagerViewModel : ViewModelBase
                     // FilteredServices are alphabetical by display name.
                     foreach (var svc in allServices.OrderBy(s => s.DisplayName))
                     {
-                        // Reading Status or StartType can throw for a single service. Because the
-                        // catch sits outside the loop, one such service stops every later one from
-                        // being listed.
-                        var item = new ServiceItem
+                        // Each controller holds a service handle, released once its values are read.
+                        using var controller = svc;
+                        // Reading Status or StartType can throw for a single service; that one is left
+                        // out and the later ones are still listed.
+                        ServiceItem item;
+                        try
                         {
-                            Name = svc.ServiceName,
-                            DisplayName = svc.DisplayName,
-                            Status = svc.Status.ToString(),
-                            StartType = svc.StartType.ToString()
-                        };
+                            item = new ServiceItem
+                            {
+                                Name = svc.ServiceName,
+                                DisplayName = svc.DisplayName,
+                                Status = svc.Status.ToString(),
+                                StartType = svc.StartType.ToString()
+                            };
+                        }
+                        catch (Exception)
+                        {
+                            continue;
+                        }
 
                         // The lookup uses ServiceName, not DisplayName, and ignores case because
                         // of the dictionary's comparer.
@@ -241,9 +249,8 @@ public partial class ServicesManagerViewModel : ViewModelBase
             RunningCount = services.Count(s => s.Status == "Running");
             StoppedCount = services.Count(s => s.Status == "Stopped");
             ReviewCount = services.Count(s => s.TrustLevel == "Review");
-            // After a load, the view shows every service regardless of the current SearchFilter or
-            // StatusFilter until one of them changes.
-            FilteredServices = new ObservableCollection<ServiceItem>(services);
+            // After a load, the view keeps the current SearchFilter and StatusFilter.
+            ApplyFilter();
             StatusMessage = $"Loaded {services.Count} services ({RunningCount} running, {StoppedCount} stopped).";
         }
         catch (Exception ex)
@@ -303,8 +310,11 @@ public partial class ServicesManagerViewModel : ViewModelBase
             }
 
             // The list is reloaded because Status is not updated in place. Without the reload, the
-            // next toggle would pick its direction from stale text.
+            // next toggle would pick its direction from stale text. The outcome is shown again
+            // afterwards, since the reload writes its own messages.
+            var outcome = StatusMessage;
             await LoadServicesAsync();
+            StatusMessage = outcome;
         }
         catch (Exception ex)
         {

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Net.Security;
 using Microsoft.Extensions.DependencyInjection;
 using PCHealthAI.Agent.Connection;
 using PCHealthAI.Core.DependencyInjection;
@@ -12,6 +13,8 @@ using PCHealthAI.Infrastructure.Backup;
 using PCHealthAI.Infrastructure.DependencyInjection;
 using PCHealthAI.Infrastructure.History;
 using PCHealthAI.Infrastructure.Settings;
+using PCHealthAI.Remediator;
+using PCHealthAI.Remediator.Modules;
 using PCHealthAI.Tests.Agent;
 
 namespace PCHealthAI.Tests.Core;
@@ -164,13 +167,67 @@ public class ShellAndPagesTests
     }
 
     [Fact]
-    public async Task Disk_cleanup_with_nothing_selected_says_so()
+    public async Task Disk_cleanup_with_nothing_selected_says_so_and_counts_only_what_it_cleaned()
     {
         await using var sp = Composition.Build();
         var disk = sp.GetRequiredService<DiskCleanupViewModel>();
         disk.CleanTemp = disk.CleanBrowserCache = disk.CleanRecycleBin = disk.CleanWindowsUpdate = false;
         await disk.CleanSelectedCommand.ExecuteAsync(null);
         Assert.StartsWith("No categories selected", disk.CleanupResult);
+
+        // The unselected recycle bin's 1 MB counts neither way.
+        var scans = sp.GetRequiredService<IScanDataService>();
+        scans.LastProfile = new SystemProfile { Disk = { TempFilesSizeMb = 3, RecycleBinSizeMb = 1 } };
+        scans.NotifyProfileUpdated();
+        disk.CleanTemp = true;
+        await disk.CleanSelectedCommand.ExecuteAsync(null);
+        Assert.Equal(3, disk.TotalCleanedMb);
+    }
+
+    [Fact]
+    public async Task Network_optimizer_posts_progress_to_the_thread_that_built_it()
+    {
+        await using var sp = Composition.Build();
+        var ui = new UiQueue();
+        SynchronizationContext.SetSynchronizationContext(ui);
+        NetworkOptimizerViewModel network;
+        try { network = sp.GetRequiredService<NetworkOptimizerViewModel>(); }
+        finally { SynchronizationContext.SetSynchronizationContext(null); }
+
+        await network.FlushDnsCommand.ExecuteAsync(null);
+        Assert.DoesNotContain(network.Log, l => l.Contains("Applying Flush DNS Cache"));
+        ui.Pump();
+        Assert.Contains(network.Log, l => l.Contains("Applying Flush DNS Cache"));
+    }
+
+    private sealed class ThrowingFix(ActionId actionId) : IFixModule
+    {
+        public ActionId ActionId => actionId;
+        public bool RequiresAdmin => false;
+        public Task<FixResult> ExecuteAsync(Dictionary<string, string>? parameters) => throw new InvalidOperationException("powercfg crashed");
+    }
+
+    [Fact]
+    public async Task A_power_plan_whose_fix_throws_logs_it_and_leaves_the_page_usable()
+    {
+        await using var sp = Composition.Build(s => s.AddSingleton<IRemediationService>(new RemediationService([new ThrowingFix(ActionId.SetPowerPlan)])));
+        var power = sp.GetRequiredService<PowerPlanViewModel>();
+        await power.ApplyPlanCommand.ExecuteAsync("balanced");
+        Assert.False(power.IsApplying);
+        Assert.Contains(power.Log, l => l.EndsWith("[ERROR] powercfg crashed"));
+    }
+
+    [Fact]
+    public async Task Trusting_self_signed_certificates_covers_only_this_machine()
+    {
+        await using var sp = Composition.Build();
+        sp.GetRequiredService<ISettingsService>().Current.TrustSelfSignedCerts = true;
+        var handler = sp.GetRequiredService<IHttpMessageHandlerFactory>().CreateHandler("agent");
+        while (handler is DelegatingHandler outer) handler = outer.InnerHandler!;
+        var check = ((HttpClientHandler)handler).ServerCertificateCustomValidationCallback!;
+        bool Accepts(string url) => check(new HttpRequestMessage(HttpMethod.Get, url), null, null, SslPolicyErrors.RemoteCertificateChainErrors);
+        Assert.True(Accepts("https://127.0.0.1:5443/api/health"));
+        Assert.False(Accepts("https://hub.example.com/api/health"));
     }
 }
 

@@ -228,7 +228,7 @@ public partial class CheckupViewModel
                 // Non-string or null option entries become empty strings, so option positions are
                 // kept.
                 var options = payload.TryGetProperty("options", out var o) && o.ValueKind == JsonValueKind.Array
-                    ? o.EnumerateArray().Select(x => x.GetString() ?? "").ToArray()
+                    ? o.EnumerateArray().Select(x => x.ValueKind == JsonValueKind.String ? x.GetString()! : "").ToArray()
                     : Array.Empty<string>();
                 EnsureQuestionCard(e.SessionId, questionId, text, options);
                 break;

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Text;
@@ -40,17 +41,18 @@ public partial class CheckupViewModel : ObservableObject, IHealthScoreSource
 
     /// <summary>
     /// Card maps are keyed by call, request or question id, so a repeated event or prompt for the
-    /// same id never adds a second card.
+    /// same id never adds a second card. They are concurrent because prompts arrive on the
+    /// connection's thread while the user answers cards on the UI thread.
     /// </summary>
-    private readonly Dictionary<string, ToolCardItem> _toolCards = new();
-    private readonly Dictionary<string, PermissionCardItem> _permissionCards = new();
+    private readonly ConcurrentDictionary<string, ToolCardItem> _toolCards = new();
+    private readonly ConcurrentDictionary<string, PermissionCardItem> _permissionCards = new();
     /// <summary>
     /// Holds every permission request seen, with or without a card, so an admin's answer arriving
     /// as an event can still release the local tool host.
     /// </summary>
-    private readonly Dictionary<string, PermissionRequest> _pendingRequests = new();
-    private readonly Dictionary<string, QuestionCardItem> _questionCards = new();
-    private readonly List<ConsentCardItem> _consentCards = new();
+    private readonly ConcurrentDictionary<string, PermissionRequest> _pendingRequests = new();
+    private readonly ConcurrentDictionary<string, QuestionCardItem> _questionCards = new();
+    private readonly ConcurrentQueue<ConsentCardItem> _consentCards = new();
 
     /// <summary>Request id of the local approval card currently pending, if any.</summary>
     private string? _pendingLocalRequestId;
@@ -475,7 +477,7 @@ public partial class CheckupViewModel : ObservableObject, IHealthScoreSource
         {
             At = _timeProvider.GetUtcNow(), SessionId = sessionId, StartedBy = startedByName,
         };
-        _consentCards.Add(card);
+        _consentCards.Enqueue(card);
         Post(() => Transcript.Add(card));
     }
 
