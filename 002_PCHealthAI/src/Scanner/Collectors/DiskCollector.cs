@@ -47,18 +47,23 @@ public class DiskCollector : ICollector
                 scope.Connect();
                 using var searcher = new ManagementObjectSearcher(
                     scope, new ObjectQuery("SELECT DeviceId, MediaType FROM MSFT_PhysicalDisk"));
+                var ssdDisks = new HashSet<string>();
                 foreach (ManagementObject mo in searcher.Get())
                 {
                     var mediaType = Convert.ToInt32(mo["MediaType"] ?? 0);
                     // MediaType: 3=HDD, 4=SSD, 5=SCM
                     var isSsd = (mediaType == 4 || mediaType == 5);
-                    // Apply to all drives
-                    foreach (var d in profile.Disk.Drives)
-                    {
-                        // Physical disks are not mapped to volumes, so the last disk returned sets
-                        // IsSsd on every drive.
-                        d.IsSsd = isSsd;
-                    }
+                    if (isSsd) ssdDisks.Add(mo["DeviceId"]?.ToString() ?? "");
+                }
+                // Each drive takes the flag of the physical disk its partition sits on; a physical
+                // disk's DeviceId is its disk number.
+                using var partitions = new ManagementObjectSearcher(
+                    scope, new ObjectQuery("SELECT DriveLetter, DiskNumber FROM MSFT_Partition"));
+                foreach (ManagementObject partition in partitions.Get())
+                {
+                    var letter = $"{Convert.ToChar(partition["DriveLetter"] ?? '\0')}:";
+                    foreach (var d in profile.Disk.Drives.Where(d => d.Letter.Equals(letter, StringComparison.OrdinalIgnoreCase)))
+                        d.IsSsd = ssdDisks.Contains(partition["DiskNumber"]?.ToString() ?? "");
                 }
             }
             catch { }
@@ -97,9 +102,11 @@ public class DiskCollector : ICollector
                 Path.Combine(localAppData, @"NuGet\v3-cache"),
                 Path.Combine(localAppData, @"pip\cache"),
             };
-            // LocalAppData\Temp is often the same folder as the user temp path, so that size can
-            // also appear in TempFilesSizeMb.
-            profile.Disk.AppCacheSizeMb = appCacheDirs.Sum(GetDirectorySizeMb);
+            // LocalAppData\Temp is often the same folder as the user temp path; it is then left out
+            // here, since TempFilesSizeMb already counts it.
+            profile.Disk.AppCacheSizeMb = appCacheDirs
+                .Where(d => !Path.TrimEndingDirectorySeparator(d).Equals(Path.TrimEndingDirectorySeparator(tempPath), StringComparison.OrdinalIgnoreCase))
+                .Sum(GetDirectorySizeMb);
 
             // Recycle bin (approximate)
             long recycleBinMb = 0;

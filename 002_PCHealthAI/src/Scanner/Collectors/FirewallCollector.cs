@@ -75,9 +75,8 @@ public class FirewallCollector : IFirewallCollector
             CreateNoWindow = true
         };
 
-        // The Process is never disposed, and if netsh is not found Start throws; the caller's
-        // catch handles that.
-        var process = Process.Start(psi);
+        // If netsh is not found Start throws; the caller's catch handles that.
+        using var process = Process.Start(psi);
         if (process == null) return string.Empty;
 
         // The output is read to the end before waiting for exit so a full pipe buffer cannot block

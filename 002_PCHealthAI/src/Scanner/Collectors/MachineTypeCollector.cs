@@ -87,7 +87,8 @@ public class MachineTypeCollector : ICollector
             using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Battery");
             // Any battery instance counts, so a desktop with one reported battery is classified as
             // a laptop.
-            info.HasBattery = searcher.Get().Count > 0;
+            using var batteries = searcher.Get();
+            info.HasBattery = batteries.Count > 0;
         }
         catch { }
     }

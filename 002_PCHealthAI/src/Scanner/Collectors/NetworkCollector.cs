@@ -37,7 +37,6 @@ public class NetworkCollector : ICollector
                     SubnetMask = ipv4?.IPv4Mask?.ToString() ?? "",
                     AdapterType = adapter.NetworkInterfaceType.ToString(),
                     Status = adapter.OperationalStatus.ToString(),
-                    InterfaceIndex = props.GetIPv4Properties()?.Index ?? 0,
                 };
 
                 // Only the first IPv4 gateway is kept. Empty when none exists.
@@ -50,6 +49,9 @@ public class NetworkCollector : ICollector
                 // Wrapped separately so a failing DHCP query leaves IsDhcp false without losing
                 // the adapter.
                 try { net.IsDhcp = props.GetIPv4Properties()?.IsDhcpEnabled ?? false; } catch { }
+                // The same for the index: an adapter without IPv4, such as an IPv6-only one, throws on
+                // GetIPv4Properties and keeps index 0.
+                try { net.InterfaceIndex = props.GetIPv4Properties()?.Index ?? 0; } catch { }
 
                 profile.Network.Adapters.Add(net);
             }

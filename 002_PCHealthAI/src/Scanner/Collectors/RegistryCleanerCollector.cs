@@ -103,9 +103,9 @@ public class RegistryCleanerCollector : IRegistryCleanerCollector
 
                     // Extract the executable path (handle quoted paths)
                     var exePath = ExtractExePath(command);
-                    // Paths with environment variables or without a directory part are checked as
-                    // written, so they can be reported as missing.
-                    if (!string.IsNullOrEmpty(exePath) && !File.Exists(exePath))
+                    // Environment variables are expanded and a bare name is looked up as Windows
+                    // finds it before the existence check.
+                    if (!string.IsNullOrEmpty(exePath) && !File.Exists(ResolveBareName(Environment.ExpandEnvironmentVariables(exePath))))
                     {
                         issues.Add(new RegistryIssue
                         {
@@ -148,9 +148,9 @@ public class RegistryCleanerCollector : IRegistryCleanerCollector
                     if (dllPath.Contains('%')) continue;
 
                     var resolvedPath = dllPath.Trim('"');
-                    // Bare "combase.dll" names are excluded. Other bare DLL names without a path
-                    // fail File.Exists and are reported.
-                    if (!File.Exists(resolvedPath) && !resolvedPath.StartsWith("combase.dll", StringComparison.OrdinalIgnoreCase))
+                    // Bare "combase.dll" names are excluded. Other bare DLL names are looked up as
+                    // the loader finds them.
+                    if (!File.Exists(ResolveBareName(resolvedPath)) && !resolvedPath.StartsWith("combase.dll", StringComparison.OrdinalIgnoreCase))
                     {
                         issues.Add(new RegistryIssue
                         {
@@ -275,8 +275,23 @@ public class RegistryCleanerCollector : IRegistryCleanerCollector
 
         // Unquoted: C:\Program Files\App.exe %1 — take up to first space
         var spaceIndex = command.IndexOf(' ');
-        // Unquoted paths containing spaces are cut at the first space, so "C:\Program Files\x.exe"
-        // becomes "C:\Program".
+        // As Windows does, a space ends the path only where the text before it names a file, so
+        // "C:\Program Files\x.exe %1" stays whole; when none does, the path ends at the first space.
+        for (var i = spaceIndex; i > 0; i = command.IndexOf(' ', i + 1))
+            if (File.Exists(command[..i])) return command[..i];
+        if (File.Exists(command)) return command;
         return spaceIndex > 0 ? command.Substring(0, spaceIndex) : command;
+    }
+
+    /// <summary>
+    /// A bare file name is found where Windows finds it: the system folder, the Windows folder, then
+    /// each folder on PATH. A name with a folder part, or one found nowhere, is returned as given.
+    /// </summary>
+    private static string ResolveBareName(string path)
+    {
+        if (path.Contains('\\') || path.Contains('/')) return path;
+        var folders = new[] { Environment.SystemDirectory, Environment.GetFolderPath(Environment.SpecialFolder.Windows) }
+            .Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator));
+        return folders.Where(f => f.Length > 0).Select(f => Path.Combine(f, path)).FirstOrDefault(File.Exists) ?? path;
     }
 }

@@ -41,7 +41,8 @@ public class WindowsInfoCollector : ICollector
         try
         {
             using var updates = new ManagementObjectSearcher("SELECT HotFixID FROM Win32_QuickFixEngineering");
-            info.InstalledUpdates = updates.Get().Count;
+            using var hotfixes = updates.Get();
+            info.InstalledUpdates = hotfixes.Count;
         }
         catch { }
 
