@@ -19,12 +19,11 @@ public sealed record FixCatalogEntry(
 public static class FixCatalog
 {
     /// <summary>
-    /// The list holds Desktop, Vm and HybridVm, so entries using it are allowed on those types and
-    /// withheld from Laptop, Server and Unknown; go by the contents, not the field name.
+    /// NotVm without Server, so fixes using it are also withheld from servers.
     /// </summary>
     static readonly IReadOnlyList<MachineType> NotServerOrVm = new[]
     {
-        MachineType.Desktop, MachineType.VirtualMachine, MachineType.HybridVm,
+        MachineType.Desktop, MachineType.Laptop, MachineType.Unknown,
     };
 
     /// <summary>

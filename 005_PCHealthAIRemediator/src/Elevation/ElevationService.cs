@@ -49,7 +49,7 @@ public class ElevationService : IElevationService
         
         try
         {
-            var process = Process.Start(startInfo);
+            using var process = Process.Start(startInfo);
             // Process.Start can return null with shell execute, in which case no helper is running
             // and the caller gets null rather than a failure result.
             if (process == null) return null;

@@ -26,6 +26,7 @@ public class FirewallModule : IFixModule
             };
 
             var outputs = new List<string>();
+            var failed = new List<string>();
             foreach (var (cmd, args) in commands)
             {
                 var psi = new ProcessStartInfo
@@ -44,11 +45,14 @@ public class FirewallModule : IFixModule
                     var output = await process.StandardOutput.ReadToEndAsync();
                     await process.WaitForExitAsync();
                     if (!string.IsNullOrWhiteSpace(output)) outputs.Add(output.Trim());
+                    if (process.ExitCode != 0) failed.Add($"{cmd} {args}: exit code {process.ExitCode}");
                 }
+                else failed.Add($"{cmd} {args}: not started");
             }
 
-            // Success is set without checking the exit codes or collected outputs, so a netsh call
-            // that ran but failed still reports success.
+            // Success only when every netsh call started and exited with 0; netsh reports a refusal,
+            // such as missing rights, in its exit code and output.
+            if (failed.Count > 0) return result.Fail(string.Join("; ", failed.Concat(outputs)));
             result.Status = FixStatus.Success;
             result.Message = "Windows Firewall enabled on all profiles (Domain, Private, Public)";
         }

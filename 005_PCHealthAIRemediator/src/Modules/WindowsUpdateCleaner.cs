@@ -22,8 +22,10 @@ public class WindowsUpdateCleaner : IFixModule
         var result = new FixResult { ActionId = ActionId };
         try
         {
-            // The path is fixed to drive C and is not derived from the system directory.
-            var wuPath = @"C:\Windows\SoftwareDistribution\Download";
+            // Taken from the Windows folder, wherever Windows is installed; outside Windows there is
+            // none, and an empty root must not become a relative path.
+            var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            var wuPath = string.IsNullOrEmpty(windows) ? "" : Path.Combine(windows, "SoftwareDistribution", "Download");
             // Measured before anything is deleted. If the folder is missing, this is 0 and both
             // metrics read "0 MB".
             long beforeSize = GetDirSize(wuPath);

@@ -66,3 +66,31 @@ public class ParameterCheckTests
         Assert.Contains(expected, result.Error);
     }
 }
+
+/// <summary>PATH is process-wide like the hub address, so this runs in the Hub collection, apart from the rest.</summary>
+[Collection("Hub")]
+public class FirewallModuleTests
+{
+    [Fact]
+    public async Task A_netsh_that_refuses_fails_the_fix()
+    {
+        // A netsh that refuses as it does without rights: it prints why and exits with 1.
+        var bin = Path.Combine(TestEnvironment.Root, "netsh-bin");
+        Directory.CreateDirectory(bin);
+        var netsh = Path.Combine(bin, "netsh");
+        File.WriteAllText(netsh, "#!/bin/sh\necho 'The requested operation requires elevation.'\nexit 1\n");
+        File.SetUnixFileMode(netsh, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            var result = await new FirewallModule().ExecuteAsync(null);
+            Assert.Equal(FixStatus.Failed, result.Status);
+            Assert.Contains("requires elevation", result.Error);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+}

@@ -79,5 +79,9 @@ public class RemediationServiceTests
             Assert.True(service.TryGetByName(m.Descriptor.Name, out var found));
             Assert.Equal(m.ActionId, found!.ActionId);
         }
+        // Cleaning the browser cache or the recycle bin suits a laptop, not a virtual machine.
+        var recycleBin = modules.Single(m => m.ActionId == ActionId.CleanRecycleBin).Descriptor.AllowedMachineTypes;
+        Assert.Contains(MachineType.Laptop, recycleBin);
+        Assert.DoesNotContain(MachineType.VirtualMachine, recycleBin);
     }
 }

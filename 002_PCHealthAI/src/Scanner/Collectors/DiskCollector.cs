@@ -88,8 +88,9 @@ public class DiskCollector : ICollector
             profile.Disk.BrowserCacheSizeMb = browserCacheDirs.Sum(GetDirectorySizeMb);
 
             // Windows Update cache
-            var wuCache = @"C:\Windows\SoftwareDistribution\Download";
-            // This path is fixed to drive C rather than taken from the Windows folder.
+            // Taken from the Windows folder, as WindowsUpdateCleaner cleans it; none outside Windows.
+            var windowsFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            var wuCache = string.IsNullOrEmpty(windowsFolder) ? "" : Path.Combine(windowsFolder, "SoftwareDistribution", "Download");
             profile.Disk.WindowsUpdateCacheSizeMb = GetDirectorySizeMb(wuCache);
 
             // App cache directories
