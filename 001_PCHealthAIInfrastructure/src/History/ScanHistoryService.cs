@@ -20,6 +20,11 @@ public class ScanHistoryService : IScanHistoryService
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase
     };
     private readonly SemaphoreSlim _lock = new(1, 1);
+    /// <summary>
+    /// Set by the add and the prune, which write back what they read: for them a file that cannot
+    /// be read is an error, so they never save over it.
+    /// </summary>
+    private readonly AsyncLocal<bool> _writerReading = new();
 
     public async Task<List<ActionLogEntry>> GetLogsAsync()
     {
@@ -35,10 +40,10 @@ public class ScanHistoryService : IScanHistoryService
             var json = await File.ReadAllTextAsync(AppConstants.ScanHistoryPath);
             return JsonSerializer.Deserialize<List<ActionLogEntry>>(json, _jsonOptions) ?? new List<ActionLogEntry>();
         }
-        catch
+        catch when (!_writerReading.Value)
         {
-            // A corrupt or unreadable file reads as empty, so the next add or prune overwrites it
-            // with only the new contents.
+            // A corrupt or unreadable file reads as empty here; an add or prune gets the error
+            // instead and leaves the file as it is.
             return new List<ActionLogEntry>();
         }
     }
@@ -48,6 +53,7 @@ public class ScanHistoryService : IScanHistoryService
         await _lock.WaitAsync();
         try
         {
+            _writerReading.Value = true;
             var logs = await GetLogsAsync();
             logs.Add(entry);
             await SaveLogsAsync(logs);
@@ -76,6 +82,7 @@ public class ScanHistoryService : IScanHistoryService
         await _lock.WaitAsync();
         try
         {
+            _writerReading.Value = true;
             var logs = await GetLogsAsync();
             var cutoff = DateTime.UtcNow.AddDays(-retentionDays);
             // Entries exactly at the cutoff are kept; with retentionDays 0 everything older than

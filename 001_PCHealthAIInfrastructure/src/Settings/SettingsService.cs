@@ -44,7 +44,8 @@ public class SettingsService : ISettingsService
 
     public async Task SaveAsync()
     {
-        // Serializes writers only; UpdateAsync mutates the object before taking this lock.
+        // Serializes writers; UpdateAsync mutates the object under this lock too, so a save never
+        // serializes it mid-change.
         await _lock.WaitAsync();
         try
         {
@@ -62,7 +63,15 @@ public class SettingsService : ISettingsService
     {
         // The change applies to the live instance, so Current reflects it even if the save then
         // throws.
-        update(_settings);
+        await _lock.WaitAsync();
+        try
+        {
+            update(_settings);
+        }
+        finally
+        {
+            _lock.Release();
+        }
         await SaveAsync();
     }
 }

@@ -40,6 +40,12 @@ public class StorageTests
 
         await history.ClearLogsAsync();
         Assert.Empty(await history.GetLogsAsync());
+
+        // A history file that cannot be read is left as it is, not overwritten by the next add.
+        await File.WriteAllTextAsync(AppConstants.ScanHistoryPath, "[ { not json");
+        await Assert.ThrowsAnyAsync<Exception>(() => history.AddLogAsync(new ActionLogEntry { Title = "later" }));
+        Assert.Equal("[ { not json", await File.ReadAllTextAsync(AppConstants.ScanHistoryPath));
+        await history.ClearLogsAsync();
     }
 
     [Fact]
