@@ -25,6 +25,9 @@ public partial class CheckupView : UserControl
         BindingOperations.EnableCollectionSynchronization(vm.Rail.StillToCheck, TranscriptLock);
         vm.Transcript.CollectionChanged += Transcript_CollectionChanged;
         Loaded += CheckupView_Loaded;
+        // The view model outlives this view, so the handler is released while the view is off
+        // screen; Loaded takes it up again.
+        Unloaded += (_, _) => vm.Transcript.CollectionChanged -= Transcript_CollectionChanged;
 
         // Enter sends, Escape interrupts.
         Composer.PreviewKeyDown += Composer_PreviewKeyDown;
@@ -37,11 +40,23 @@ public partial class CheckupView : UserControl
         TranscriptList.ApplyTemplate();
         _scroll = TranscriptList.Template
             .FindName("PART_Scroll", TranscriptList) as ScrollViewer;
+        if (DataContext is CheckupViewModel vm)
+        {
+            vm.Transcript.CollectionChanged -= Transcript_CollectionChanged;
+            vm.Transcript.CollectionChanged += Transcript_CollectionChanged;
+        }
     }
 
     private void Transcript_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
         if (_scroll is null) return;
+        // A change made on another thread is handled again on the UI thread, which owns the
+        // scroll viewer; at Normal priority that still runs before layout measures the new item.
+        if (!Dispatcher.CheckAccess())
+        {
+            Dispatcher.InvokeAsync(() => Transcript_CollectionChanged(sender, e));
+            return;
+        }
         // Auto-scroll only when the content doesn't scroll yet or the view is within 60 pixels of
         // the bottom, so reading earlier messages isn't interrupted.
         if (_scroll.ScrollableHeight <= 0 ||
