@@ -112,8 +112,8 @@ public sealed class ApprovalRegistry
         TaskCompletionSource<BoundApproval> tcs;
         lock (_sync)
         {
-            // Only the stored entry is consumed here; expired entries are not pruned first, so a
-            // stale one can still be returned.
+            // Expired entries are pruned first, so a stale decision is never returned.
+            Prune();
             if (_bound.Remove(callId, out var ready))
             {
                 return Task.FromResult(ready);

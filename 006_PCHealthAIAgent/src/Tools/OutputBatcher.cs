@@ -190,11 +190,12 @@ public sealed class OutputBatcher : IAsyncDisposable
         await FlushAsync();
         lock (_sync)
         {
-            // Set after the final flush, so a line added during that flush is still accepted and
-            // may stay pending when the timer is disposed.
+            // Set after the final flush, so a line added during that flush is still accepted; the
+            // flush below sends it before the timer is disposed.
             _completed = true;
         }
 
+        await FlushAsync();
         _timer.Dispose();
     }
 
