@@ -27,7 +27,7 @@ public sealed record FixDescriptor(
     /// <summary>
     /// JSON Schema (as a JSON object) describing the action's parameters —
     /// the money hook for real tool validation. May be <c>{}</c> until a
-    /// per-action schema is hand-authored in MCP-1.
+    /// per-action schema is hand-authored.
     /// </summary>
     System.Text.Json.JsonElement InputSchema,
     RiskLevel RiskTier,

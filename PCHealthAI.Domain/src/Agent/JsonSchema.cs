@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 namespace PCHealthAI.Domain.Agent;
 
 /// <summary>
-/// One scalar parameter a fix's tool takes (MCP-1).
+/// One scalar parameter a fix's tool takes.
 /// </summary>
 public sealed record SchemaProp(
     string Name,
@@ -18,7 +18,7 @@ public sealed record SchemaProp(
     bool Required = false);
 
 /// <summary>
-/// Hand-authored JSON Schema for a fix's parameters (MCP-1).
+/// Hand-authored JSON Schema for a fix's parameters.
 ///
 /// <para>Why hand-authored, not derived from the POCO: the agent surface is
 /// SELECTED and CURATED, and each tool's description must carry the safety

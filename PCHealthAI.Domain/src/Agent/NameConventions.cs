@@ -4,8 +4,8 @@ namespace PCHealthAI.Domain.Agent;
 
 /// <summary>
 /// String-case conventions shared across the agent surface — the single place a
-/// .NET PascalCase identifier becomes the repo's snake_case wire form (and in
-/// MCP-2, the MCP tool name). Every other fix identifier — catalog key, action
+/// .NET PascalCase identifier becomes the repo's snake_case wire form (and
+/// the MCP tool name). Every other fix identifier — catalog key, action
 /// executor id — is already snake_case, so the conversion rule lives here once
 /// instead of being re-pasted into every consumer.
 /// </summary>
