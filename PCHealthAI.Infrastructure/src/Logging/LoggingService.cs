@@ -28,7 +28,7 @@ public static class LoggingService
         _logger = new LoggerConfiguration()
             .MinimumLevel.Is(level)
             .WriteTo.File(
-                Path.Combine(AppConstants.LogsPath, "pchealthai.log"),
+                Path.Combine(AppConstants.LogsPath, AppConstants.LogFileName),
                 rollingInterval: Serilog.RollingInterval.Day,
                 retainedFileCountLimit: 30,
                 fileSizeLimitBytes: 1073741824,
