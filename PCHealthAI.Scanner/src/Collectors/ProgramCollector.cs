@@ -42,10 +42,10 @@ public class ProgramCollector : ICollector
                         if (!seen.Add(name)) continue; // dedup
 
                         var sizeVal = subKey.GetValue("EstimatedSize");
-                        long sizeKb = 0;
+                        long sizeMb = 0;
                         // EstimatedSize is read as KB, so 204800 becomes 200 MB. Non-DWORD values
                         // leave the size at 0.
-                        if (sizeVal is int sz) sizeKb = sz / 1024;
+                        if (sizeVal is int sz) sizeMb = sz / 1024;
 
                         profile.InstalledPrograms.Add(new InstalledProgram
                         {
@@ -53,7 +53,7 @@ public class ProgramCollector : ICollector
                             Version = subKey.GetValue("DisplayVersion")?.ToString() ?? "",
                             Publisher = subKey.GetValue("Publisher")?.ToString() ?? "",
                             InstallDate = subKey.GetValue("InstallDate")?.ToString() ?? "",
-                            EstimatedSizeMb = sizeKb,
+                            EstimatedSizeMb = sizeMb,
                         });
                     }
                     catch { }
