@@ -20,7 +20,7 @@ public class RemediationService : IRemediationService
         : this(RemediatorServiceExtensions.DefaultModules(), backupService) { }
 
     readonly Dictionary<ActionId, IFixModule> _modules = new();
-    // Citizen invariant (design 9.4.4): a fix exists under the exact name its tools[] entry
+    // Invariant: a fix exists under the exact name its tools[] entry
     // advertises, and the two directions of that map cannot drift.
     readonly Dictionary<string, IFixModule> _byName = new(StringComparer.Ordinal);
 
@@ -56,7 +56,7 @@ public class RemediationService : IRemediationService
     public bool TryGetByName(string fixName, [System.Diagnostics.CodeAnalysis.NotNullWhen(true)] out IFixModule? module) => _byName.TryGetValue(fixName, out module);
 
     // Single by-name apply, expressed through the same internal RunWithBackupAsync the batch path
-    // uses so the agent endpoint can never become a second code path (spec design §5.4).
+    // uses so the agent endpoint can never become a second code path.
     public async Task<FixResult> ApplyFixAsync(string fixName, Dictionary<string, string>? args)
     {
         // An unknown name is reported as Failed, while an unknown ActionId in the batch path is

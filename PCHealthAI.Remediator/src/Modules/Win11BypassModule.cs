@@ -58,7 +58,7 @@ public class Win11BypassModule : IFixModule
 
     /// <summary>
     /// Records the current values before ExecuteAsync overwrites them, so they can be restored. Any
-    /// id other than Win11TpmBypass is treated as the LabConfig variant.
+    /// id other than ApplyWin11TpmBypass is treated as the LabConfig variant.
     /// </summary>
     public Task<BackupEntry?> CaptureStateAsync(Dictionary<string, string> parameters)
     {
