@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using PCHealthAI.Agent.PowerShell;
 using PCHealthAI.Domain.Agent;
+using PCHealthAI.Domain.Constants;
 
 namespace PCHealthAI.Agent.Tools;
 
@@ -48,8 +49,8 @@ public sealed class OutputBatcher : IAsyncDisposable
         Func<ToolOutput, Task> send,
         TimeProvider? timeProvider = null,
         ILogger? logger = null,
-        int flushMs = 100,
-        int chunkBytes = 16 * 1024)
+        int flushMs = AppConstants.ToolOutputFlushMs,
+        int chunkBytes = AppConstants.ToolOutputChunkBytes)
     {
         _callId = callId;
         _send = send;

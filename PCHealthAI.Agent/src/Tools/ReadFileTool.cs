@@ -8,6 +8,7 @@ using System.Text.Json.Serialization;
 using PCHealthAI.Agent.PowerShell;
 using PCHealthAI.Classifier;
 using PCHealthAI.Domain.Agent;
+using PCHealthAI.Domain.Constants;
 
 namespace PCHealthAI.Agent.Tools;
 
@@ -34,10 +35,10 @@ namespace PCHealthAI.Agent.Tools;
 /// </summary>
 public sealed class ReadFileTool
 {
-    private const int DefaultMaxLines = 200;
-    private const int MaxLines = 2000;
-    private const int MaxBytes = 256 * 1024;   // 256 KB read at most
-    private const int ClipBytes = 24 * 1024;   // per reply, before event truncation
+    private const int DefaultMaxLines = AppConstants.ReadFileDefaultMaxLines;
+    private const int MaxLines = AppConstants.ReadFileMaxLines;
+    private const int MaxBytes = AppConstants.ReadFileMaxReadBytes;   // 256 KB read at most
+    private const int ClipBytes = AppConstants.ReadFileResultMaxBytes;   // per reply, before event truncation
 
     private readonly PathPolicy _policy;
     private readonly IReadOnlyDictionary<string, string> _environment;
@@ -187,14 +188,14 @@ public sealed class ReadFileTool
             truncated = true;
         }
 
-        var doc2 = new
+        var reply = new
         {
             path = canonical,
             lines = shown.Length,
             truncated,
             text = body,
         };
-        return new ReadFileOutcome(JsonSerializer.Serialize(doc2, AgentJson.Options), IsError: false);
+        return new ReadFileOutcome(JsonSerializer.Serialize(reply, AgentJson.Options), IsError: false);
     }
 
     private static (string Text, bool BytesTruncated) Read(string path, bool tail)
@@ -202,12 +203,11 @@ public sealed class ReadFileTool
         // Opened shared and read at most MaxBytes. "tail" is the newest end,
         // because that is where a crash's last state is.
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        var wanted = MaxBytes;
         var length = stream.Length;
-        var bytesTruncated = length > wanted;
+        var bytesTruncated = length > MaxBytes;
         // Files beyond MaxBytes read only 256 KB: the first 256 KB normally, the last 256 KB for a
         // tail.
-        var toRead = (int)Math.Min(length, wanted);
+        var toRead = (int)Math.Min(length, MaxBytes);
 
         var buffer = new byte[toRead];
         if (tail && bytesTruncated)
