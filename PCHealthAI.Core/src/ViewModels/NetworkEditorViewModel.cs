@@ -104,7 +104,7 @@ public partial class NetworkEditorViewModel : ViewModelBase
                     Name        = iface.Name,
                     Description = iface.Description,
                     MacAddress  = iface.GetPhysicalAddress().ToString(),
-                    LinkSpeedMbps = (long)(iface.Speed / 1_000_000),
+                    LinkSpeedMbps = iface.Speed / 1_000_000,
                     IsEnabled = iface.OperationalStatus == OperationalStatus.Up,
                     IpAddress   = ipv4?.Address.ToString() ?? "",
                     SubnetMask  = ipv4?.IPv4Mask?.ToString() ?? "",
