@@ -19,7 +19,7 @@ public static class AgentJson
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
         // snake_case matches the manifest's enum-string wire form for any
-        // multi-word enum member; single-word members (Unknown, Server, Vm)
+        // multi-word enum member; single-word members (Unknown, Server, Laptop)
         // serialize as their lowercase name.
         Converters = { new JsonStringEnumConverter(JsonNamingPolicy.SnakeCaseLower) },
     };
