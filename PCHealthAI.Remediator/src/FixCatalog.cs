@@ -27,7 +27,7 @@ public static class FixCatalog
     };
 
     /// <summary>
-    /// Every type here is a non-VM type, so fixes using it are withheld from Vm, HybridVm and
+    /// Every type here is a non-VM type, so fixes using it are withheld from VirtualMachine, HybridVm and
     /// PcDoctor.
     /// </summary>
     static readonly IReadOnlyList<MachineType> NotVm =
@@ -103,7 +103,7 @@ public static class FixCatalog
 
     public static FixDescriptor Describe(ActionId id, bool requiresAdmin, JsonElement inputSchema, bool undoable)
     {
-        // Fallback card: the description is the humanized id, e.g. TempFiles becomes "temp files",
+        // Fallback card: the description is the humanized id, e.g. FlushDns becomes "flush dns",
         // with no undo note and no machine-type limit.
         var entry = Entries.TryGetValue(id, out var e)
             ? e : new(Humanize(id), RiskLevel.High, ScanCategory.Uncategorized, string.Empty);
